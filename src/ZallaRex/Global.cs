@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Zendatia.Til.Til;
+using static Zendatia.Til.Til;
 
 
 
