@@ -170,7 +170,7 @@ namespace Zendatia.Mdf4
                 // Must be set before the signals are created, because Select compares against it.
                 reader.groupIndex = index;
                 this.groupIndex = index;
-                // get_Comment's first argument follows BlockType (3 DataGroup, 4 ChannelGroup).
+                // get_Comment's first argument follows BlockType (3 DataGroup, 4 ChannelGroup, 6 SiGroup).
                 // The name and comments exist only for MDF4 and stay null for MDF3.
                 if (reader.Format == FormatType.Mdf4)
                     mdf4Reader.GetGroupName(out this.Name, index);
@@ -180,9 +180,9 @@ namespace Zendatia.Mdf4
                     this.Comment = mdf4Reader.get_Comment(3, 3);
                     this.ChannelGroupName = mdf4Reader.get_Comment(4, 2);
                     this.ChannelGroupComment = mdf4Reader.get_Comment(4, 5);
-                    this.ChannelGroupSIName = mdf4Reader.get_Comment(4, 0);
-                    this.ChannelGroupSIPath = mdf4Reader.get_Comment(4, 1);
-                    this.ChannelGroupSIComment = mdf4Reader.get_Comment(4, 2);
+                    this.ChannelGroupSIName = mdf4Reader.get_Comment(6, 0);
+                    this.ChannelGroupSIPath = mdf4Reader.get_Comment(6, 1);
+                    this.ChannelGroupSIComment = mdf4Reader.get_Comment(6, 2);
                 }
                 mdf4Reader.LoadTimeSignal(out this.TimeSignalName);
                 int monotony, isvirtual;
@@ -489,6 +489,62 @@ namespace Zendatia.Mdf4
                 }
                 return true;
             }
+
+            /// <summary>
+            /// Selects the signal first, so signals must be read in order. The group's records and
+            /// time values are read once and kept in the group. Samples whose invalidation bit is
+            /// set are left out; the rest are scaled with Factor and Offset. Returns false when the
+            /// signal can't be selected or has no values.
+            /// </summary>
+            public bool GetData(out double[] x, out double[] y, out double minX, out double maxX, out double minY, out double maxY)
+            {
+                x = y = null;
+                minX = maxX = minY = maxY = 0;
+                if (!Select() || this.HasNoValues)
+                    return false;
+                var group = reader.Groups[groupIndex];
+                if (group.records == null)
+                {
+                    reader.mdf4Reader.ReadRecords(out group.records);
+                    reader.mdf4Reader.ReadTimes(out group.times);
+                    group.TimeMin = group.times.Length > 0 ? group.times.Min() : 0;
+                    group.TimeMax = group.times.Length > 0 ? group.times.Max() : 0;
+                }
+                var xs = new List<double>();
+                var ys = new List<double>();
+                for (var i = 0; i < group.times.Length; i++)
+                {
+                    var pos = i * group.RecordSize;
+                    if ((this.InvalidPos >= 0) && ((group.records[pos + (this.InvalidPos >> 3)] & (1 << (this.InvalidPos & 7))) != 0))
+                        continue;
+                    // Little-endian: the bytes holding the bits are gathered from the last one down.
+                    ulong raw = 0;
+                    for (var k = ((this.FirstBit & 7) + this.Bits + 7) / 8 - 1; k >= 0; k--)
+                        raw = (raw << 8) | group.records[pos + (this.FirstBit >> 3) + k];
+                    raw >>= this.FirstBit & 7;
+                    if (this.Bits < 64)
+                        raw &= (1UL << this.Bits) - 1;
+                    double value;
+                    if (this.DataType == (int)Mdf4Reader.DataType.SintLe)
+                        value = (long)(raw << (64 - this.Bits)) >> (64 - this.Bits);
+                    else if (this.DataType == (int)Mdf4Reader.DataType.FloatLe)
+                        value = this.Bits == 32 ? BitConverter.ToSingle(BitConverter.GetBytes(raw), 0) : BitConverter.Int64BitsToDouble((long)raw);
+                    else
+                        value = raw;
+                    xs.Add(group.times[i]);
+                    ys.Add(value * this.Factor + this.Offset);
+                }
+                x = xs.ToArray();
+                y = ys.ToArray();
+                if (x.Length > 0)
+                {
+                    minX = x.Min();
+                    maxX = x.Max();
+                    minY = y.Min();
+                    maxY = y.Max();
+                }
+                return true;
+            }
         }
 
         #endregion
@@ -628,8 +684,8 @@ namespace Zendatia.Mdf4
         public bool Load(string fileName)
         {
             this.Clear();
-            var type = Marshal.GetTypeFromCLSID(new Guid("A5D406EA-0508-415E-B5E2-E868370D3721"));
-            // CreateInstance throws if the COM class is not registered.
+            var type = Marshal.GetTypeFromCLSID(new Guid("A5D406EA-0508-415E-B5E2-E868370D3721")) ?? typeof(MDF4ReaderWrapper.MDF4Reader);
+            // Without a registered COM class the MDF4ReaderWrapper type itself is created.
             this.mdf4Reader = (MDF4ReaderWrapper.MDF4Reader)Activator.CreateInstance(type);
             if (!this.Load(fileName, false))
                 return false;
