@@ -19,6 +19,7 @@ using System.Windows.Threading;
 using System.Xml;
 using MathNet.Numerics.IntegralTransforms;
 using SciChart.Charting;
+using SciChart.Charting.ChartModifiers;
 using SciChart.Charting.Common.AttachedProperties;
 using SciChart.Charting.Common.Extensions;
 using SciChart.Charting.Model.DataSeries;

@@ -285,7 +285,7 @@ namespace ZallaRex
                                 BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                                 AxisTitle = sciChartSurface.XAxis.AxisTitle,
                                 // Set the labels to scientific powers with 0.x precision - formats 'Power' Axis in the form 10 ^ Log10 where Log10 is Log(value,10)
-                                ScientificNotation = ScientificNotation.LogarithmBase,
+                                ScientificNotation = ScientificNotation.LogarithmicBase,
                                 MinorsPerMajor = 10,
                                 MaxAutoTicks = 4,
                                 VisibleRange = new DoubleRange(1.0 / (2 * sampleRate * 1e4), 1.0 / (2 * sampleRate)),
@@ -330,7 +330,7 @@ namespace ZallaRex
                                 BorderThickness = YBorders,
                                 BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                                 AxisTitle = sciChartSurface.YAxes[0].AxisTitle,
-                                ScientificNotation = ScientificNotation.LogarithmBase,
+                                ScientificNotation = ScientificNotation.LogarithmicBase,
                                 MinorsPerMajor = 10,
                                 MaxAutoTicks = 4,
                                 VisibleRange = new DoubleRange(magMax/1e4, magMax),
