@@ -914,6 +914,8 @@ namespace ZallaRex
 
                             timestamps.Items = new Timestamps.Item[1];
                             timestamps.Items[0].Start = new Zendatia.Til.Til.Timestamp(mdf.FileTime);
+                            timestamps.xFactor = 1;
+                            timestamps.xOffset = 0;
                             Global.Timestamps = timestamps;
 
                             isLoaded = true;
@@ -1373,7 +1375,7 @@ namespace ZallaRex
             // Finds a °E/°N signal pair from the same group whose precisions differ by at most 1.
             // A later pair replaces an earlier one only when it is sampled no faster and is at
             // least as precise.
-            for (int i = 0; i < Global.Signals.Count; i++)
+            for (int i = 0; i < Global.SignalBySlot.Count; i++)
             {
                 numberX = Global.SignalBySlot[i];
                 if (numberX > 0)
@@ -3060,7 +3062,7 @@ namespace ZallaRex
             case Key.N:
                 if (!CursorMenu.IsChecked)
                 {
-                    Menu_OnCursor(null, null);
+                    ExecutedCursorCommand(null, null);
                 }
                 else
                 {
