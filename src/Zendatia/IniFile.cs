@@ -7,7 +7,7 @@ namespace ZallaRex
 {
     /// <summary>
     /// Reads and writes an INI file in managed code. Sections and keys match without regard to
-    /// case, values are trimmed, and lines that are neither a section nor a key=value pair are
+    /// case, values are trimmed and lose one pair of enclosing quotes, and lines that are neither a section nor a key=value pair are
     /// kept but not read. Every read loads the file anew, so a write by another reader is seen.
     /// </summary>
     public class IniFile
@@ -33,6 +33,9 @@ namespace ZallaRex
                 return defaultValue;
             var line = lines[index];
             var value = line.Substring(line.IndexOf('=') + 1).Trim();
+            // One pair of enclosing quotes is dropped, so a value can keep its outer spaces.
+            if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
+                value = value.Substring(1, value.Length - 2);
             if (value.Length >= BufferSize)
                 value = value.Substring(0, Math.Max(BufferSize - 1, 0));
             return value;

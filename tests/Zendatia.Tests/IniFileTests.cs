@@ -22,7 +22,8 @@ namespace Zendatia.Tests
                 "[Settings]",
                 " SlotWidth = 150 ",
                 "TimeCorrectionInMinutes=-30",
-                "DisplayNames=A, B",
+                "DeleteOnLoad=A, B",
+                "DisplayNames=\"Ecu.,Engine \"",
                 "Rate=0.5",
                 "Bad=12x",
                 "[Template]",
@@ -32,14 +33,15 @@ namespace Zendatia.Tests
             var ini = new IniFile(path);
             Assert.Equal(150, ini.ReadInt32("Settings", "SlotWidth", 120));
             Assert.Equal(-30, ini.ReadInt32("settings", "timecorrectioninminutes", 60));
-            Assert.Equal("A, B", ini.Read("Settings", "DisplayNames", null));
+            Assert.Equal("A, B", ini.Read("Settings", "DeleteOnLoad", null));
+            Assert.Equal("Ecu.,Engine ", ini.Read("Settings", "DisplayNames", null));
             Assert.Equal(0.5, ini.ReadDouble("Settings", "Rate", 1));
-            Assert.Equal(new[] { "SlotWidth", "TimeCorrectionInMinutes", "DisplayNames", "Rate", "Bad" }, ini.Read("Settings"));
+            Assert.Equal(new[] { "SlotWidth", "TimeCorrectionInMinutes", "DeleteOnLoad", "DisplayNames", "Rate", "Bad" }, ini.Read("Settings"));
             Assert.Empty(ini.Read("Template"));
 
             // defaults: an unparsable value, a missing key, section and file
             Assert.Equal(7, ini.ReadInt32("Settings", "Bad", 7));
-            Assert.Null(ini.Read("Settings", "DeleteOnLoad", null));
+            Assert.Null(ini.Read("Settings", "ViewAll", null));
             Assert.Equal(2.5, ini.ReadDouble("Versions", "Rate", 2.5));
             Assert.Empty(ini.Read("Versions"));
             var missing = new IniFile(path + ".missing");
@@ -48,7 +50,7 @@ namespace Zendatia.Tests
 
             // a value is cut to the buffer, less its terminator
             ini.BufferSize = 3;
-            Assert.Equal("A,", ini.Read("Settings", "DisplayNames", null));
+            Assert.Equal("A,", ini.Read("Settings", "DeleteOnLoad", null));
         }
 
         [Fact]
