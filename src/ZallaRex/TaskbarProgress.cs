@@ -14,8 +14,6 @@ namespace ZallaRex
             NoProgress = 0,
             Indeterminate = 0x1,
             Normal = 0x2,
-            Error = 0x4,
-            Paused = 0x8,
         }
 
         [ComImport]
