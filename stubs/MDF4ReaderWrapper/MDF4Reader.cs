@@ -45,9 +45,17 @@ namespace MDF4ReaderWrapper
 
         public void OpenMDF4(string fileName)
         {
-            file = File.ReadAllBytes(fileName);
             groups.Clear();
             Version = 0;
+            // Like the COM server, a file that can't be read leaves Version at 0 and throws nothing.
+            try
+            {
+                file = File.ReadAllBytes(fileName);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return;
+            }
             if (file.Length < 64 || Encoding.ASCII.GetString(file, 0, 8) != "MDF     ")
                 return;
             Version = U16(28);

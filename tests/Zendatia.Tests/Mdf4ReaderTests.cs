@@ -239,6 +239,11 @@ namespace Zendatia.Tests
                 Assert.Null(mdf.Groups[0].Signals[0].Enum);
                 Assert.Equal("a (0)", mdf.Groups[0].Signals[1].Enum[0][0]);
             }
+            // The skipped file lets enum.ini in the recording's folder be tried.
+            ini[1] = "Id={D1191CE9-6FD2-4050-8E5E-330620BA37A6}";
+            File.WriteAllLines(PathOf("enum.ini"), ini);
+            using (var mdf = Load4(path, groups))
+                Assert.Equal("Drive", mdf.Groups[0].Signals[0].Enum[1][0]);
         }
 
         [Fact]
@@ -264,13 +269,15 @@ namespace Zendatia.Tests
         }
 
         [Fact]
-        public void Load_FileThatIsNotMdfReturnsFalse()
+        public void Load_FileThatIsNotMdfOrMissingReturnsFalse()
         {
             var path = PathOf("notes.txt");
             File.WriteAllText(path, new string('x', 100));
             using var mdf = new Mdf4Reader();
 
             Assert.False(mdf.Load(path));
+            Assert.Null(mdf.Groups);
+            Assert.False(mdf.Load(PathOf("missing.mf4")));
             Assert.Null(mdf.Groups);
         }
     }

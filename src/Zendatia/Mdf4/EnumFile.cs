@@ -34,13 +34,13 @@ namespace Zendatia.Mdf4
             e = LoadFile(Path.GetFileNameWithoutExtension(fileName) + ".enum.ini", startTimestamp);
             if (e != null)
                 return e;
-            e = LoadFile(Path.GetDirectoryName(fileName) + @"\enum.ini", startTimestamp);
+            e = LoadFile(Path.Combine(Path.GetDirectoryName(fileName), "enum.ini"), startTimestamp);
             if (e != null)
                 return e;
-            e = LoadFile(Path.GetDirectoryName(fileName) + @"\{A5CF05C2-E423-487B-AC39-235720F01E96}.enum.ini", startTimestamp);
+            e = LoadFile(Path.Combine(Path.GetDirectoryName(fileName), "{A5CF05C2-E423-487B-AC39-235720F01E96}.enum.ini"), startTimestamp);
             if (e != null)
                 return e;
-            e = LoadFile(Path.GetDirectoryName(new Uri(typeof(EnumFile).Assembly.CodeBase).LocalPath) + @"\enum.ini", startTimestamp);
+            e = LoadFile(Path.Combine(Path.GetDirectoryName(new Uri(typeof(EnumFile).Assembly.CodeBase).LocalPath), "enum.ini"), startTimestamp);
             if (e != null)
                 return e;
             return null;
