@@ -62,9 +62,9 @@ namespace ZallaRex
 			{
 				return new Zendatia.Til.Til.Timestamp(0);
 			}
-			// The X difference is scaled by xFactor and shifted by xOffset, then divided by 86400,
-			// which treats that result as seconds added to a day-based Time64.
-			return new Zendatia.Til.Til.Timestamp(Items[idx].Start.Time64 + (xFactor * (x - Items[idx].X) + xOffset) / (24.0 * 3600.0));
+			// X is xFactor * seconds + xOffset, so the X difference divided by xFactor gives seconds
+			// (the offset cancels), and dividing by 86400 adds them to a day-based Time64.
+			return new Zendatia.Til.Til.Timestamp(Items[idx].Start.Time64 + (x - Items[idx].X) / xFactor / (24.0 * 3600.0));
 		}
 
 		public string GetTimestampString(double x)

@@ -403,10 +403,13 @@ namespace Zendatia.Tests
 
             ts.Items = ts.Items.Take(2).ToArray();
             Assert.Equal("2024-03-16 12:00:30", ts.GetTimestampString(40));
-            // X differences are scaled by xFactor and shifted by xOffset seconds
-            ts.xFactor = 60;
-            ts.xOffset = 3600;
-            Assert.Equal("2024-03-15 13:02:00", ts.GetTimestampString(2));
+            // X is xFactor * seconds + xOffset (a reference item in ms): the offset cancels
+            ts.xFactor = 1000;
+            ts.xOffset = 250;
+            ts.Items = new[] { new Timestamps.Item { X = 250, Start = new Til.Til.Timestamp(Start) } };
+            Assert.Equal(Start, ts.GetTimestamp(250).Time64, 9);
+            var later = ts.GetTimestamp(250 + 1250);
+            Assert.Equal((0, 1, 250000), (later.Minute, later.Second, later.Microsecond));
         }
     }
 }
