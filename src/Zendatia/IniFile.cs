@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 
 namespace ZallaRex
 {
@@ -9,6 +10,7 @@ namespace ZallaRex
     /// Reads and writes an INI file in managed code. Sections and keys match without regard to
     /// case, values are trimmed and lose one pair of enclosing quotes, and lines that are neither a section nor a key=value pair are
     /// kept but not read. Every read loads the file anew, so a write by another reader is seen.
+    /// The file is read and written in Encoding.Default, ANSI on Windows as the profile functions.
     /// </summary>
     public class IniFile
     {
@@ -71,9 +73,10 @@ namespace ZallaRex
 
         /// <summary>
         /// Updates the key, or adds it at the end of its section, adding the section at the end of
-        /// the file when it is missing; then saves the file.
+        /// the file when it is missing; then saves the file. Like the profile functions it reports
+        /// a file that can't be written by returning false, and throws nothing.
         /// </summary>
-        public void Write(string section, string key, string value)
+        public bool Write(string section, string key, string value)
         {
             var lines = ReadLines();
             var entry = key + "=" + value;
@@ -98,12 +101,20 @@ namespace ZallaRex
                     lines.Insert(end, entry);
                 }
             }
-            File.WriteAllLines(FileName, lines);
+            try
+            {
+                File.WriteAllLines(FileName, lines, Encoding.Default);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return false;
+            }
+            return true;
         }
 
         private List<string> ReadLines()
         {
-            return File.Exists(FileName) ? new List<string>(File.ReadAllLines(FileName)) : new List<string>();
+            return File.Exists(FileName) ? new List<string>(File.ReadAllLines(FileName, Encoding.Default)) : new List<string>();
         }
 
         private static bool IsSection(string line)

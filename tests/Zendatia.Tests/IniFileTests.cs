@@ -65,9 +65,12 @@ namespace Zendatia.Tests
             Assert.Equal(1, new IniFile(path).ReadInt32("Settings", "UseStoredPath", 0));
 
             var created = new IniFile(path + ".new");
-            created.Write("Settings", "StoredPath", "D:\\data");
+            Assert.True(created.Write("Settings", "StoredPath", "D:\\data"));
             Assert.Equal("D:\\data", created.Read("Settings", "StoredPath", null));
             File.Delete(path + ".new");
+
+            // a file that can't be written gives false, as the profile functions do
+            Assert.False(new IniFile(Path.Combine(path + ".missing", "ZallaRex.ini")).Write("Settings", "StoredPath", "D:\\data"));
         }
     }
 }
