@@ -8,8 +8,6 @@ namespace Zendatia.Tests
     public class Mdf4ReaderTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory("zr-mdf-").FullName;
-        // MdfTime takes 1970-01-01 as local time before making it UTC.
-        static readonly TimeSpan originShift = TimeZoneInfo.Local.GetUtcOffset(new DateTime(1970, 1, 1));
         static readonly long ns2024 = (new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc) - DateTime.UnixEpoch).Ticks * 100;
 
         public void Dispose()
@@ -63,7 +61,8 @@ namespace Zendatia.Tests
             Assert.Equal("<FHcomment><TX>written</TX></FHcomment>", mdf.FileHistory);
             Assert.Equal(Path.GetFullPath(path), mdf.FileName);
             // Flag 0x02: the time zone and DST offsets (60 + 60 minutes) give the local FileTime.
-            var utc = new DateTime(2024, 3, 1, 12, 30, 0, 250) - originShift;
+            // The tests run in Europe/Berlin (tests.runsettings): the UTC time takes no local offset.
+            var utc = new DateTime(2024, 3, 1, 12, 30, 0, 250);
             Assert.True(mdf.IsTimeOffsetValid);
             Assert.False(mdf.IsLocalTime);
             Assert.Equal(utc, mdf.FileTimeUtc);
@@ -114,7 +113,7 @@ namespace Zendatia.Tests
                 new[] { mdf.Author, mdf.Organisation, mdf.Project, mdf.Subject, mdf.Date, mdf.Time });
             Assert.Null(mdf.Header);
             // No time flags in MDF3: FileTime is the UTC time from the seconds, corrected by 60 minutes.
-            Assert.Equal(new DateTime(2024, 5, 6, 8, 8, 9) - originShift, mdf.FileTimeUtc);
+            Assert.Equal(new DateTime(2024, 5, 6, 8, 8, 9), mdf.FileTimeUtc);
             Assert.Equal(mdf.FileTimeUtc, mdf.FileTime);
 
             Assert.Equal(2, mdf.Groups.Length);
@@ -162,7 +161,7 @@ namespace Zendatia.Tests
             var path = PathOf("order.mf4");
             var empty = Ch("empty", 0, 8, null, 1, 2);
             empty.NoValues = true;
-            var groups = new[] { Group(new[] { 0, 1.0 }, Ch("a", 0, 8, null, 1, 2), Ch("b", 0, 8, null, 3, 4)),
+            var groups = new[] { Group(new[] { 0, 1.0 }, Ch("a", 0, 8, null, 1, 2), Ch("b", 0, 8, null, 3, 4)), Group(new[] { 0, 1.0 }),
                 Group(new[] { 0, 1.0 }, Ch("c", 0, 8, null, 5, 6), Ch("d", 0, 8, null, 7, 8), Ch("e", 0, 8, null, 9, 10), empty) };
             using (var mdf = Load4(path, groups))
             {
@@ -170,15 +169,16 @@ namespace Zendatia.Tests
                 Assert.Equal(new double[] { 1, 2 }, Y(g[0].Signals[0], out _));
                 Assert.Equal(new double[] { 3, 4 }, Y(g[0].Signals[1], out _));
                 Assert.False(g[0].Signals[0].GetData(out _, out _, out _, out _, out _, out _));
-                // Moving on to the next group makes its first signal current: the second is next,
-                // the third is not.
-                Assert.False(g[1].Signals[2].GetData(out _, out _, out _, out _, out _, out _));
-                Assert.Equal(new double[] { 7, 8 }, Y(g[1].Signals[1], out _));
-                Assert.Equal(new double[] { 9, 10 }, Y(g[1].Signals[2], out _));
-                Assert.False(g[1].Signals[3].GetData(out _, out _, out _, out _, out _, out _));
+                // A group with only its master channel has no signals and is passed. Moving on to
+                // the next group makes its first signal current: the second is next, the third is not.
+                Assert.Empty(g[1].Signals);
+                Assert.False(g[2].Signals[2].GetData(out _, out _, out _, out _, out _, out _));
+                Assert.Equal(new double[] { 7, 8 }, Y(g[2].Signals[1], out _));
+                Assert.Equal(new double[] { 9, 10 }, Y(g[2].Signals[2], out _));
+                Assert.False(g[2].Signals[3].GetData(out _, out _, out _, out _, out _, out _));
             }
             using (var mdf = Load4(path, groups))
-                Assert.False(mdf.Groups[1].Signals[0].GetData(out _, out _, out _, out _, out _, out _));
+                Assert.False(mdf.Groups[2].Signals[0].GetData(out _, out _, out _, out _, out _, out _));
         }
 
         [Fact]
@@ -191,7 +191,8 @@ namespace Zendatia.Tests
                 Ch("accel", 0, 8, "accel {10*m/s^2}", 1, 2), Ch("range", 0, 8, "{-40 ... 215}", 1, 2),
                 Ch("current", 0, 8, "current 2,4 [mA]", 1, 2), Ch("vel", 0, 8, "Speed in 0.5 km/h", 1, 2),
                 Ch("state", 0, 8, "0 = Off\n1 = On\n'A' : Automatic mode with a rather long description", 1, 2),
-                Ch("single", 0, 8, "5 = Only", 1, 2), Ch("twice", 0, 8, "1 = a\n1 = b", 1, 2)));
+                Ch("single", 0, 8, "5 = Only", 1, 2), Ch("twice", 0, 8, "1 = a\n1 = b", 1, 2),
+                Ch("span", 0, 8, "{10...200}", 1, 2), Ch("crlf", 0, 8, "0 = Off\r\n1 = On", 1, 2)));
             var s = mdf.Groups[0].Signals;
 
             // The comment's 1/10 scales the whole physical value: (raw * 2 + 4) / 10.
@@ -208,6 +209,8 @@ namespace Zendatia.Tests
             Assert.Equal(new[] { "Automatic mode with a rather long descri... (65)", "Automatic mode with a rather long description" }, e[65]);
             Assert.Null(s[6].Enum);
             Assert.Null(s[7].Enum);
+            Assert.Equal((10.0, 200.0), (s[8].CommentMin, s[8].CommentMax));
+            Assert.Equal(new[] { "Off (0)", "On (1)" }, new[] { s[9].Enum[0][0], s[9].Enum[1][0] });
         }
 
         [Fact]
@@ -239,11 +242,18 @@ namespace Zendatia.Tests
                 Assert.Null(mdf.Groups[0].Signals[0].Enum);
                 Assert.Equal("a (0)", mdf.Groups[0].Signals[1].Enum[0][0]);
             }
-            // The skipped file lets enum.ini in the recording's folder be tried.
+            // The skipped file lets enum.ini in the recording's folder be tried, after the
+            // recording's name without its extension in that folder.
             ini[1] = "Id={D1191CE9-6FD2-4050-8E5E-330620BA37A6}";
             File.WriteAllLines(PathOf("enum.ini"), ini);
             using (var mdf = Load4(path, groups))
                 Assert.Equal("Drive", mdf.Groups[0].Signals[0].Enum[1][0]);
+            ini[16] = "1=Reverse";
+            File.WriteAllLines(PathOf("enum.enum.ini"), ini);
+            using (var mdf = Load4(path, groups))
+                Assert.Equal("Reverse", mdf.Groups[0].Signals[0].Enum[1][0]);
+            // Loaded without a start time, no version is too new.
+            Assert.Equal("Future", EnumFile.Load(path).FindEnum("gear")[0][0]);
         }
 
         [Fact]

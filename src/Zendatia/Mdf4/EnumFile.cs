@@ -23,7 +23,7 @@ namespace Zendatia.Mdf4
 
         public static EnumFile Load(string fileName)
         {
-            return Load(fileName, DateTime.MinValue);
+            return Load(fileName, DateTime.MaxValue);
         }
 
         public static EnumFile Load(string fileName, DateTime startTimestamp)
@@ -31,7 +31,7 @@ namespace Zendatia.Mdf4
             var e = LoadFile(fileName + ".enum.ini", startTimestamp);
             if (e != null)
                 return e;
-            e = LoadFile(Path.GetFileNameWithoutExtension(fileName) + ".enum.ini", startTimestamp);
+            e = LoadFile(Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName) + ".enum.ini"), startTimestamp);
             if (e != null)
                 return e;
             e = LoadFile(Path.Combine(Path.GetDirectoryName(fileName), "enum.ini"), startTimestamp);

@@ -109,7 +109,7 @@ namespace Zendatia.Mdf4
             /// </summary>
             public MdfTime(long unixTimeInSeconds, double fraction = 0, int timeCorrectionInMinutes = 0)
             {
-                var timeOrigin = new DateTime(1970, 1, 1).ToUniversalTime();
+                var timeOrigin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 DateTime = timeOrigin.AddSeconds(unixTimeInSeconds);
                 DateTime = DateTime.AddTicks((long)(fraction * 10000000));
                 DateTime = DateTime.AddMinutes(timeCorrectionInMinutes);
@@ -121,7 +121,7 @@ namespace Zendatia.Mdf4
             /// </summary>
             public MdfTime(long unixTimeInNanoSeconds, int timeCorrectionInMinutes = 0) // Mdf4 Nano Time Stamp
             {
-                var timeOrigin = new DateTime(1970, 1, 1).ToUniversalTime();
+                var timeOrigin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 DateTime = timeOrigin.AddTicks(unixTimeInNanoSeconds / 100);
                 DateTime = DateTime.AddMinutes(timeCorrectionInMinutes);
             }
@@ -209,9 +209,9 @@ namespace Zendatia.Mdf4
                 }
                 catch { }
                 var count = mdf4Reader.NSignals;
+                this.Signals = new Signal[count];
                 if (count > 0)
                 {
-                    this.Signals = new Signal[count];
                     // Used only by Select to reposition the COM reader. Only the first signal is
                     // created, and the object is thrown away.
                     if (exitOnFirstSignal)
@@ -225,15 +225,16 @@ namespace Zendatia.Mdf4
             }
 
             /// <summary>
-            /// Only the current group or the one right after it can be reached; any other index
-            /// returns false. Moving on reloads the next group, which also sets the current signal
-            /// to 0.
+            /// Only the current group or the one right after it can be reached, passing groups
+            /// without signals; any other index returns false. Moving on reloads the next group,
+            /// which also sets the current signal to 0.
             /// </summary>
             public bool Select()
             {
                 if (reader.groupIndex != groupIndex)
                 {
-                    if (groupIndex != reader.groupIndex + 1)
+                    if ((groupIndex != reader.groupIndex + 1) &&
+                        !((groupIndex > 0) && (reader.Groups[groupIndex - 1].Signals.Length == 0) && reader.Groups[groupIndex - 1].Select()))
                         return false;
                     new Group(reader, groupIndex, true);
                 }
@@ -389,7 +390,7 @@ namespace Zendatia.Mdf4
                                 }
                                 else if (rangeIdx > 0)
                                 {
-                                    double.TryParse(s.Substring(0, rangeIdx - 1), out this.CommentMin);
+                                    double.TryParse(s.Substring(0, rangeIdx), out this.CommentMin);
                                     double.TryParse(s.Substring(rangeIdx + 3), out this.CommentMax);
                                 }
                             }
@@ -637,10 +638,13 @@ namespace Zendatia.Mdf4
         }
 
         /// <summary>
-        /// Only the reference is dropped, and IsGood then returns false.
+        /// The COM reader is released, except from the finalizer, and the reference is dropped;
+        /// IsGood then returns false.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing && (this.mdf4Reader != null) && Marshal.IsComObject(this.mdf4Reader))
+                Marshal.ReleaseComObject(this.mdf4Reader);
             this.mdf4Reader = null;
         }
 
@@ -651,7 +655,7 @@ namespace Zendatia.Mdf4
         /// </summary>
         public void Clear()
         {
-            Dispose(false);
+            Dispose(true);
             this.enumFile = null;
             this.FileName = null;
             this.MdfFileTimeUtc = null;
@@ -689,6 +693,7 @@ namespace Zendatia.Mdf4
             this.mdf4Reader = (MDF4ReaderWrapper.MDF4Reader)Activator.CreateInstance(type);
             if (!this.Load(fileName, false))
                 return false;
+            this.Dispose(true);
             this.mdf4Reader = (MDF4ReaderWrapper.MDF4Reader)Activator.CreateInstance(type);
             if (!this.Load(fileName, true))
                 return false;
@@ -901,7 +906,7 @@ namespace Zendatia.Mdf4
         public SortedList<int, string[]> FindEnum(string comment)
         {
             var enums = new SortedList<int, string[]>();
-            var regex = new Regex(@"^\s*(-?\d+|'.')\s*(?:=|:)(?: |\t)*([^\n\r]+)$", RegexOptions.Multiline);
+            var regex = new Regex(@"^\s*(-?\d+|'.')\s*(?:=|:)(?: |\t)*([^\n\r]+)\r?$", RegexOptions.Multiline);
             var matches = regex.Matches(comment);
             foreach (Match match in matches)
             {
