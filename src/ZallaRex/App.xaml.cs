@@ -129,11 +129,16 @@ namespace ZallaRex
             foreach (string s in args)
             {
                 // The first argument starting with "--lang=" and longer than that prefix wins,
-                // e.g. "--lang=de-DE" sets the UI culture to de-DE for this thread.
+                // e.g. "--lang=de-DE" sets the UI culture to de-DE for this thread; an unknown
+                // culture leaves the UI culture as it is.
                 if (s.Length>7)
                     if (s.Substring(0,7)=="--lang=")
                     {
-                        Thread.CurrentThread.CurrentUICulture = new CultureInfo(s.Substring(7));
+                        try
+                        {
+                            Thread.CurrentThread.CurrentUICulture = new CultureInfo(s.Substring(7));
+                        }
+                        catch (CultureNotFoundException) { }
                         break;
                     }
             }

@@ -713,9 +713,9 @@ namespace ZallaRex
 			int m = (int)(t / 60);
 			t -= m * 60;
 
-			// Seconds below 10 get a leading zero, so the seconds field has at least two integer
-			// digits, as in 00:00:05.00.
-			if (t < 10)
+			// Seconds shown below 10 at the given precision get a leading zero, so the seconds field
+			// has at least two integer digits, as in 00:00:05.00.
+			if (Double.Parse(String.Format("{0:f" + precision.ToString() + "}", t)) < 10)
 			{
 				ss += String.Format("{0:D2}:{1:D2}:0{2:f" + precision.ToString() + "}", h, m, t);
 			}

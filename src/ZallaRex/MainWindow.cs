@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -1037,7 +1038,7 @@ namespace ZallaRex
             {
                 Load();
             }
-            return true;
+            return isLoaded;
         }
 
         // --- Handler ---
@@ -1573,7 +1574,7 @@ namespace ZallaRex
 
             var newkml = kml.Replace("%KMLNAME%", "WELTETIX");
             var tmsName = Path.GetFileNameWithoutExtension(fileName);
-            newkml = newkml.Replace("%TMSNAME%", tmsName);
+            newkml = newkml.Replace("%TMSNAME%", SecurityElement.Escape(tmsName));
             newkml = newkml.Replace("%COORDINATES%", EastNorthString(0, e, n, length));
             newkml = newkml.Replace("%MARKERS%", markers);
 
@@ -1612,8 +1613,8 @@ namespace ZallaRex
             var e = new double[1] { ee };
 
             return "<Placemark>\n" +
-            "<name>" + name + "</name>\n" +
-            "<description>" + desc + "</description>\n" +
+            "<name>" + SecurityElement.Escape(name) + "</name>\n" +
+            "<description>" + SecurityElement.Escape(desc) + "</description>\n" +
             "<styleUrl>" + id + "</styleUrl>\n" +
             "<Point>\n" +
             "<coordinates>" + EastNorthString(0, e, n, 1) + "\n" +
