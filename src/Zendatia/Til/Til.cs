@@ -32,18 +32,18 @@ namespace Zendatia.Til
             /// </summary>
             public Group(IntPtr group)
             {
-                IntPtr info = TilMethods.GetProperty(group, Tag.Local);
-                Name = TilMethods.GetString(TilMethods.GetProperty(info, Tag.Local));
-                Comment = TilMethods.GetString(TilMethods.GetProperty(info, Tag.LocalResolvedlangid));
-                Variables = new VariableDictionary(TilMethods.GetProperty(info, Tag.LocalSupportedlangids));
-                SampleCount = TilMethods.GetULong(TilMethods.GetProperty(group, Tag.LocalResolvedlangid));
-                SampleRate = TilMethods.GetDouble(TilMethods.GetProperty(group, Tag.LocalSupportedlangids));
-                IntPtr info2 = TilMethods.GetProperty(group, Tag.InfoSupportedtypesArgguids);
-                Time = new Time(TilMethods.GetProperty(info2, Tag.Local));
-                IntPtr info3 = TilMethods.GetProperty(group, Tag.InfoSupportedtypesFeatures);
-                Signals = new Signal[TilMethods.GetVectorSize(info3)];
+                IntPtr comm = TilMethods.GetProperty(group, Tag.DataMeasGroupComm);
+                Name = TilMethods.GetString(TilMethods.GetProperty(comm, Tag.DataMeasGroupCommName));
+                Comment = TilMethods.GetString(TilMethods.GetProperty(comm, Tag.DataMeasGroupCommComment));
+                Variables = new VariableDictionary(TilMethods.GetProperty(comm, Tag.DataMeasGroupCommVariable));
+                SampleCount = TilMethods.GetULong(TilMethods.GetProperty(group, Tag.DataMeasGroupSamplecount));
+                SampleRate = TilMethods.GetDouble(TilMethods.GetProperty(group, Tag.DataMeasGroupSamplerate));
+                IntPtr info = TilMethods.GetProperty(group, Tag.DataMeasGroupInfo);
+                Time = new Time(TilMethods.GetProperty(info, Tag.DataMeasGroupInfoTime));
+                IntPtr signals = TilMethods.GetProperty(group, Tag.DataMeasGroupSignal);
+                Signals = new Signal[TilMethods.GetVectorSize(signals)];
                 for (UInt32 s = 0; s < Signals.Length; s++)
-                    Signals[s] = new Signal(TilMethods.GetVectorItem(info3, s), this);
+                    Signals[s] = new Signal(TilMethods.GetVectorItem(signals, s), this);
             }
         }
 
@@ -58,12 +58,12 @@ namespace Zendatia.Til
                 for (UInt32 i = 0; i < c; i++)
                 {
                     IntPtr item = TilMethods.GetVectorItem(variables, i);
-                    string key = TilMethods.GetString(TilMethods.GetProperty(item, Tag.Local));
+                    string key = TilMethods.GetString(TilMethods.GetProperty(item, Tag.DataCommVariableKey));
                     // When a key repeats, the first entry wins and later ones are skipped. Values
                     // that are neither floating point nor strings are left out entirely.
                     if (!ContainsKey(key))
                     {
-                        IntPtr value = TilMethods.GetProperty(item, Tag.LocalResolvedlangid);
+                        IntPtr value = TilMethods.GetProperty(item, Tag.DataCommVariableValue);
                         PropertyType type = TilMethods.GetType(value);
                         // Both floating-point kinds are read through the 64-bit getter, so they
                         // arrive as double.
@@ -85,13 +85,13 @@ namespace Zendatia.Til
 
             public Time(IntPtr time)
             {
-                DeviceSetup = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(time, Tag.Local)));
-                Start = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(time, Tag.LocalResolvedlangid)));
-                DeviceReadOut = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(time, Tag.LocalSupportedlangids)));
-                IntPtr info = TilMethods.GetProperty(time, Tag.InfoSupportedtypesArgguids);
-                Sections = new Section[TilMethods.GetVectorSize(info)];
+                DeviceSetup = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(time, Tag.DataMeasGroupInfoTimeHwsetup)));
+                Start = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(time, Tag.DataMeasGroupInfoTimeStart)));
+                DeviceReadOut = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(time, Tag.DataMeasGroupInfoTimeHwreadout)));
+                IntPtr sections = TilMethods.GetProperty(time, Tag.DataMeasGroupInfoTimeSection);
+                Sections = new Section[TilMethods.GetVectorSize(sections)];
                 for (UInt32 s = 0; s < Sections.Length; s++)
-                    Sections[s] = new Section(TilMethods.GetVectorItem(info, s));
+                    Sections[s] = new Section(TilMethods.GetVectorItem(sections, s));
             }
         }
 
@@ -102,8 +102,8 @@ namespace Zendatia.Til
 
             public Section(IntPtr section)
             {
-                SampleOffset = TilMethods.GetULong(TilMethods.GetProperty(section, Tag.Local));
-                Start = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(section, Tag.LocalResolvedlangid)));
+                SampleOffset = TilMethods.GetULong(TilMethods.GetProperty(section, Tag.DataMeasGroupInfoTimeSectionSampleindex));
+                Start = new Timestamp(TilMethods.GetTime64(TilMethods.GetProperty(section, Tag.DataMeasGroupInfoTimeSectionStart)));
             }
         }
 
@@ -122,18 +122,18 @@ namespace Zendatia.Til
 
             public Signal(IntPtr signal, Group group)
             {
-                IntPtr info = TilMethods.GetProperty(signal, Tag.Local);
-                Name = TilMethods.GetString(TilMethods.GetProperty(info, Tag.Local));
-                Comment = TilMethods.GetString(TilMethods.GetProperty(info, Tag.LocalResolvedlangid));
-                Variables = new VariableDictionary(TilMethods.GetProperty(info, Tag.LocalSupportedlangids));
-                Unit = TilMethods.GetString(TilMethods.GetProperty(signal, Tag.LocalSupportedlangids));
-                IntPtr info2 = TilMethods.GetProperty(signal, Tag.InfoSupportedtypesArgguids);
-                Raw = new Raw(TilMethods.GetProperty(info2, Tag.Local), group.SampleCount);
-                Attributes = new Attributes(TilMethods.GetProperty(info2, Tag.InfoSupportedtypesArgguids));
+                IntPtr comm = TilMethods.GetProperty(signal, Tag.DataMeasGroupSignalComm);
+                Name = TilMethods.GetString(TilMethods.GetProperty(comm, Tag.DataMeasGroupSignalCommName));
+                Comment = TilMethods.GetString(TilMethods.GetProperty(comm, Tag.DataMeasGroupSignalCommComment));
+                Variables = new VariableDictionary(TilMethods.GetProperty(comm, Tag.DataMeasGroupSignalCommVariable));
+                Unit = TilMethods.GetString(TilMethods.GetProperty(signal, Tag.DataMeasGroupSignalUnit));
+                IntPtr data = TilMethods.GetProperty(signal, Tag.DataMeasGroupSignalData);
+                Raw = new Raw(TilMethods.GetProperty(data, Tag.DataMeasGroupSignalDataRaw), group.SampleCount);
+                Attributes = new Attributes(TilMethods.GetProperty(data, Tag.DataMeasGroupSignalDataFlags));
                 ViewDefaults = new ViewDefaults(TilMethods.GetProperty(signal, Tag.DataMeasGroupSignalView));
                 // The data type passed here is only stored. Whether CopyTo succeeds depends on the
                 // native item size matching T.
-                Iterator = new Iterator(TilMethods.GetProperty(info2, Tag.LocalSupportedlangids), DataType.LeFloat64, group.SampleCount);
+                Iterator = new Iterator(TilMethods.GetProperty(data, Tag.DataMeasGroupSignalDataIterator), DataType.LeFloat64, group.SampleCount);
                 IntPtr markers = TilMethods.GetProperty(signal, Tag.DataMeasGroupSignalMarker);
                 Markers = new Marker[TilMethods.GetVectorSize(markers)];
                 for (UInt32 m = 0; m < Markers.Length; m++)
@@ -148,7 +148,7 @@ namespace Zendatia.Til
 
             public Attributes(IntPtr attributes)
             {
-                Quantized = (TilMethods.GetUInt(TilMethods.GetProperty(attributes, Tag.Local)) != 0);
+                Quantized = (TilMethods.GetUInt(TilMethods.GetProperty(attributes, Tag.DataMeasGroupSignalDataFlagsQuantized)) != 0);
             }
         }
 
@@ -159,8 +159,8 @@ namespace Zendatia.Til
 
             public ViewDefaults(IntPtr view)
             {
-                Min = TilMethods.GetDouble(TilMethods.GetProperty(view, Tag.Local));
-                Max = TilMethods.GetDouble(TilMethods.GetProperty(view, Tag.LocalResolvedlangid));
+                Min = TilMethods.GetDouble(TilMethods.GetProperty(view, Tag.DataMeasGroupSignalViewMin));
+                Max = TilMethods.GetDouble(TilMethods.GetProperty(view, Tag.DataMeasGroupSignalViewMax));
             }
         }
 
@@ -181,17 +181,17 @@ namespace Zendatia.Til
 
             public Marker(IntPtr marker)
             {
-                Name = TilMethods.GetString(TilMethods.GetProperty(marker, Tag.Local));
+                Name = TilMethods.GetString(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerName));
                 // A missing index reads as -1, which makes IsSampleIndexValid, and so IsVisible,
                 // false.
-                SampleIndex = TilMethods.GetLong(TilMethods.GetProperty(marker, Tag.LocalResolvedlangid), -1);
-                VisibleAttribute = (TilMethods.GetUInt(TilMethods.GetProperty(marker, Tag.LocalSupportedlangids)) != 0);
-                Type = TilMethods.GetUInt(TilMethods.GetProperty(marker, Tag.InfoSupportedtypesArgguids));
-                Text = TilMethods.GetString(TilMethods.GetProperty(marker, Tag.InfoSupportedtypesFeatures));
+                SampleIndex = TilMethods.GetLong(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerSampleindex), -1);
+                VisibleAttribute = (TilMethods.GetUInt(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerVisible)) != 0);
+                Type = TilMethods.GetUInt(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerType));
+                Text = TilMethods.GetString(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerText));
                 // A missing angle or distance reads as -1 so the Is...Valid checks can tell it
                 // apart from a stored 0.
-                TextAngle = TilMethods.GetInt(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalView), -1);
-                TextDistance = TilMethods.GetInt(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarker), -1);
+                TextAngle = TilMethods.GetInt(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerTextangle), -1);
+                TextDistance = TilMethods.GetInt(TilMethods.GetProperty(marker, Tag.DataMeasGroupSignalMarkerTextdistance), -1);
             }
         }
 
@@ -236,16 +236,16 @@ namespace Zendatia.Til
 
             public Raw(IntPtr raw, UInt64 sampleCount)
             {
-                DataType = (DataType)TilMethods.GetUInt(TilMethods.GetProperty(raw, Tag.Local));
+                DataType = (DataType)TilMethods.GetUInt(TilMethods.GetProperty(raw, Tag.DataMeasGroupSignalDataRawType));
                 // Factor defaults to 1.0 and Offset to 0 when absent, so unscaled signals pass
                 // through unchanged.
-                Factor = TilMethods.GetDouble(TilMethods.GetProperty(raw, Tag.LocalResolvedlangid), 1.0);
-                Offset = TilMethods.GetDouble(TilMethods.GetProperty(raw, Tag.LocalSupportedlangids));
-                Storage = new Storage(TilMethods.GetProperty(raw, Tag.InfoSupportedtypesArgguids));
+                Factor = TilMethods.GetDouble(TilMethods.GetProperty(raw, Tag.DataMeasGroupSignalDataRawFactor), 1.0);
+                Offset = TilMethods.GetDouble(TilMethods.GetProperty(raw, Tag.DataMeasGroupSignalDataRawOffset));
+                Storage = new Storage(TilMethods.GetProperty(raw, Tag.DataMeasGroupSignalDataRawFile));
                 // For SampleNumber no iterator handle is kept, so IsAvailable is false and values
                 // come only from GetValues.
                 Iterator = (DataType == DataType.SampleNumber ? new Iterator(IntPtr.Zero, DataType, sampleCount) :
-                    new Iterator(TilMethods.GetProperty(raw, Tag.InfoSupportedtypesFeatures), DataType, sampleCount));
+                    new Iterator(TilMethods.GetProperty(raw, Tag.DataMeasGroupSignalDataRawIterator), DataType, sampleCount));
             }
 
             /// <summary>
@@ -349,10 +349,10 @@ namespace Zendatia.Til
 
             public Storage(IntPtr file)
             {
-                FileName = TilMethods.GetString(TilMethods.GetProperty(file, Tag.Local));
-                Offset = TilMethods.GetULong(TilMethods.GetProperty(file, Tag.LocalResolvedlangid));
-                DataSize = TilMethods.GetUInt(TilMethods.GetProperty(file, Tag.LocalSupportedlangids));
-                Gap = TilMethods.GetUInt(TilMethods.GetProperty(file, Tag.InfoSupportedtypesArgguids));
+                FileName = TilMethods.GetString(TilMethods.GetProperty(file, Tag.DataMeasGroupSignalDataRawFileName));
+                Offset = TilMethods.GetULong(TilMethods.GetProperty(file, Tag.DataMeasGroupSignalDataRawFileOffset));
+                DataSize = TilMethods.GetUInt(TilMethods.GetProperty(file, Tag.DataMeasGroupSignalDataRawFileDatasize));
+                Gap = TilMethods.GetUInt(TilMethods.GetProperty(file, Tag.DataMeasGroupSignalDataRawFileGap));
             }
         }
 
@@ -413,9 +413,9 @@ namespace Zendatia.Til
 
             public View(IntPtr view, Group[] groups)
             {
-                IntPtr info = TilMethods.GetProperty(view, Tag.Local);
-                Name = TilMethods.GetString(TilMethods.GetProperty(info, Tag.Local));
-                IntPtr children = TilMethods.GetProperty(view, Tag.LocalResolvedlangid);
+                IntPtr comm = TilMethods.GetProperty(view, Tag.DataViewComm);
+                Name = TilMethods.GetString(TilMethods.GetProperty(comm, Tag.DataViewCommName));
+                IntPtr children = TilMethods.GetProperty(view, Tag.DataViewItem);
                 Items = new ViewItem[TilMethods.GetVectorSize(children)];
                 for (UInt32 v = 0; v < Items.Length; v++)
                     Items[v] = new ViewItem(TilMethods.GetVectorItem(children, v), groups);
@@ -453,16 +453,16 @@ namespace Zendatia.Til
 
             public ViewItem(IntPtr item, Group[] groups)
             {
-                Info = new SignalInfo(TilMethods.GetProperty(item, Tag.LocalResolvedlangid), groups);
-                IntPtr info = TilMethods.GetProperty(item, Tag.Local);
-                Name = TilMethods.GetString(TilMethods.GetProperty(info, Tag.Local));
-                Unit = TilMethods.GetString(TilMethods.GetProperty(item, Tag.LocalSupportedlangids));
+                Info = new SignalInfo(TilMethods.GetProperty(item, Tag.DataViewItemSignalinfo), groups);
+                IntPtr comm = TilMethods.GetProperty(item, Tag.DataViewItemComm);
+                Name = TilMethods.GetString(TilMethods.GetProperty(comm, Tag.DataViewItemCommName));
+                Unit = TilMethods.GetString(TilMethods.GetProperty(item, Tag.DataViewItemUnit));
                 // Factor and RefFactor default to 1 and every other number to 0 when the property
                 // is missing.
-                Factor = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.InfoSupportedtypesArgguids), 1.0);
-                Offset = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.InfoSupportedtypesFeatures));
-                RefFactor = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.DataMeasGroupSignalView), 1);
-                RefOffset = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.DataMeasGroupSignalMarker));
+                Factor = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.DataViewItemFactor), 1.0);
+                Offset = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.DataViewItemOffset));
+                RefFactor = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.DataViewItemReffactor), 1);
+                RefOffset = TilMethods.GetDouble(TilMethods.GetProperty(item, Tag.DataViewItemRefoffset));
                 SlotVisibleAttribute = (TilMethods.GetUInt(TilMethods.GetProperty(item, Tag.DataViewItemVisible)) != 0);
                 Digits = TilMethods.GetInt(TilMethods.GetProperty(item, Tag.DataViewItemDigits));
                 CurveVisibleAttribute = (TilMethods.GetUInt(TilMethods.GetProperty(item, Tag.DataViewItemCurveVisible)) != 0);
@@ -497,9 +497,9 @@ namespace Zendatia.Til
 
             public SignalInfo(IntPtr info, Group[] groups)
             {
-                MeasIndex = TilMethods.GetUInt(TilMethods.GetProperty(info, Tag.Local));
-                GroupIndex = TilMethods.GetUInt(TilMethods.GetProperty(info, Tag.LocalResolvedlangid));
-                SignalIndex = TilMethods.GetUInt(TilMethods.GetProperty(info, Tag.LocalSupportedlangids));
+                MeasIndex = TilMethods.GetUInt(TilMethods.GetProperty(info, Tag.DataViewItemSignalinfoMeasindex));
+                GroupIndex = TilMethods.GetUInt(TilMethods.GetProperty(info, Tag.DataViewItemSignalinfoGroupindex));
+                SignalIndex = TilMethods.GetUInt(TilMethods.GetProperty(info, Tag.DataViewItemSignalinfoSignalindex));
                 Signal = null;
                 RefSignal = null;
                 // Signals resolve only for MeasIndex 0 and a GroupIndex inside groups. Otherwise
@@ -627,30 +627,30 @@ namespace Zendatia.Til
             if (fileName != null) fileName = Path.GetFullPath(fileName);
             obj = TilMethods.CreateObject(WeltetixTilGuid);
             IntPtr property = TilMethods.GetRootProperty(obj);
-            IntPtr property2 = TilMethods.GetProperty(property, Tag.LocalResolvedlangid);
+            IntPtr property2 = TilMethods.GetProperty(property, Tag.Info);
             // The version is read from the library object before any file is set, and it is 0 when
             // absent.
-            version = TilMethods.GetUInt(TilMethods.GetProperty(property2, Tag.LocalResolvedlangid));
-            if (!TilMethods.SetString(TilMethods.GetProperty(TilMethods.GetProperty(property, Tag.LocalSupportedlangids),
-                Tag.LocalSupportedlangids), fileName))
+            version = TilMethods.GetUInt(TilMethods.GetProperty(property2, Tag.InfoVersion));
+            if (!TilMethods.SetString(TilMethods.GetProperty(TilMethods.GetProperty(property, Tag.Control),
+                Tag.ControlFilename), fileName))
             {
                 // Clear releases the object created above, so a failed load leaves nothing open
                 // and every public property null.
                 Clear();
                 return false;
             }
-            property2 = TilMethods.GetProperty(property, Tag.InfoSupportedtypesArgguids);
-            IntPtr property3 = TilMethods.GetProperty(TilMethods.GetProperty(property2, Tag.LocalSupportedlangids), 0);
-            IntPtr property4 = TilMethods.GetProperty(property3, Tag.Local);
-            Variables = new VariableDictionary(TilMethods.GetProperty(property4, Tag.LocalSupportedlangids));
-            property4 = TilMethods.GetProperty(property3, Tag.LocalResolvedlangid);
+            property2 = TilMethods.GetProperty(property, Tag.Data);
+            IntPtr property3 = TilMethods.GetProperty(TilMethods.GetProperty(property2, Tag.DataMeas), 0);
+            IntPtr property4 = TilMethods.GetProperty(property3, Tag.DataMeasComm);
+            Variables = new VariableDictionary(TilMethods.GetProperty(property4, Tag.DataMeasCommVariable));
+            property4 = TilMethods.GetProperty(property3, Tag.DataMeasGroup);
             uint count = TilMethods.GetVectorSize(property4);
             Groups = new Group[count];
             for (UInt32 g = 0; g < count; g++)
                 Groups[g] = new Group(TilMethods.GetVectorItem(property4, g));
             // Views are built after Groups because each ViewItem looks up its signals in the
             // Groups array.
-            property2 = TilMethods.GetProperty(property2, Tag.InfoSupportedtypesArgguids);
+            property2 = TilMethods.GetProperty(property2, Tag.DataView);
             count = TilMethods.GetVectorSize(property2);
             Views = new View[count];
             for (UInt32 v = 0; v < count; v++)
