@@ -111,7 +111,7 @@ namespace Zendatia.Mdf4
             {
                 var timeOrigin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 DateTime = timeOrigin.AddSeconds(unixTimeInSeconds);
-                DateTime = DateTime.AddTicks((long)(fraction * 10000000));
+                DateTime = DateTime.AddTicks((long)(fraction * TimeSpan.TicksPerSecond));
                 DateTime = DateTime.AddMinutes(timeCorrectionInMinutes);
             }
 
@@ -170,19 +170,18 @@ namespace Zendatia.Mdf4
                 // Must be set before the signals are created, because Select compares against it.
                 reader.groupIndex = index;
                 this.groupIndex = index;
-                // get_Comment's first argument follows BlockType (3 DataGroup, 4 ChannelGroup, 6 SiGroup).
                 // The name and comments exist only for MDF4 and stay null for MDF3.
                 if (reader.Format == FormatType.Mdf4)
                     mdf4Reader.GetGroupName(out this.Name, index);
                 mdf4Reader.LoadGroup(index);
                 if (reader.Format == FormatType.Mdf4)
                 {
-                    this.Comment = mdf4Reader.get_Comment(3, 3);
-                    this.ChannelGroupName = mdf4Reader.get_Comment(4, 2);
-                    this.ChannelGroupComment = mdf4Reader.get_Comment(4, 5);
-                    this.ChannelGroupSIName = mdf4Reader.get_Comment(6, 0);
-                    this.ChannelGroupSIPath = mdf4Reader.get_Comment(6, 1);
-                    this.ChannelGroupSIComment = mdf4Reader.get_Comment(6, 2);
+                    this.Comment = mdf4Reader.get_Comment((int)BlockType.DataGroup, (int)DataGroupType.MdComment);
+                    this.ChannelGroupName = mdf4Reader.get_Comment((int)BlockType.ChannelGroup, (int)ChannelGroupType.TxAcqName);
+                    this.ChannelGroupComment = mdf4Reader.get_Comment((int)BlockType.ChannelGroup, (int)ChannelGroupType.MdComment);
+                    this.ChannelGroupSIName = mdf4Reader.get_Comment((int)BlockType.SiGroup, (int)ChannelSiBlockType.TxName);
+                    this.ChannelGroupSIPath = mdf4Reader.get_Comment((int)BlockType.SiGroup, (int)ChannelSiBlockType.TxPath);
+                    this.ChannelGroupSIComment = mdf4Reader.get_Comment((int)BlockType.SiGroup, (int)ChannelSiBlockType.MdComment);
                 }
                 mdf4Reader.LoadTimeSignal(out this.TimeSignalName);
                 int monotony, isvirtual;
@@ -308,12 +307,11 @@ namespace Zendatia.Mdf4
                 {
                     this.InternalFactor = 1;
                     this.InternalOffset = 0;
-                    // Block 5 is the channel and block 7 the SI channel, as in BlockType.
-                    this.ChannelName = mdf4Reader.get_Comment(5, (int)ChannelType.TxName);
-                    this.ChannelComment = mdf4Reader.get_Comment(5, (int)ChannelType.MdComment);
-                    this.ChannelSiName = mdf4Reader.get_Comment(7, (int)ChannelSiBlockType.TxName);
-                    this.ChannelSiPath = mdf4Reader.get_Comment(7, (int)ChannelSiBlockType.TxPath);
-                    this.ChannelSiComment = mdf4Reader.get_Comment(7, (int)ChannelSiBlockType.MdComment);
+                    this.ChannelName = mdf4Reader.get_Comment((int)BlockType.Channel, (int)ChannelType.TxName);
+                    this.ChannelComment = mdf4Reader.get_Comment((int)BlockType.Channel, (int)ChannelType.MdComment);
+                    this.ChannelSiName = mdf4Reader.get_Comment((int)BlockType.SiChannel, (int)ChannelSiBlockType.TxName);
+                    this.ChannelSiPath = mdf4Reader.get_Comment((int)BlockType.SiChannel, (int)ChannelSiBlockType.TxPath);
+                    this.ChannelSiComment = mdf4Reader.get_Comment((int)BlockType.SiChannel, (int)ChannelSiBlockType.MdComment);
                     // Display name precedence: the reader's own value, then the DisplayNames
                     // prefix map, then a <display> tag in the channel comment.
                     if (string.IsNullOrEmpty(this.DisplayName))
@@ -358,7 +356,7 @@ namespace Zendatia.Mdf4
                                             // physical value: (raw*Factor+Offset)*f. Several
                                             // directives multiply Factor, while InternalFactor
                                             // keeps only the last one.
-                                            var f = (double)nominator / (double)denominator;
+                                            var f = (double)nominator / denominator;
                                             this.InternalFactor = f;
                                             this.Factor *= f;
                                             this.Offset *= f;
@@ -734,16 +732,16 @@ namespace Zendatia.Mdf4
                 case FormatType.Mdf3:
                     // MDF3 keeps separate header text fields; MDF4 has one header comment and one
                     // history comment.
-                    this.Author = mdf4Reader.get_Comment(1, (int)Mdf3HeaderType.Author);
-                    this.Organisation = mdf4Reader.get_Comment(1, (int)Mdf3HeaderType.Organisation);
-                    this.Project = mdf4Reader.get_Comment(1, (int)Mdf3HeaderType.Project);
-                    this.Subject = mdf4Reader.get_Comment(1, (int)Mdf3HeaderType.Subject);
-                    this.Date = mdf4Reader.get_Comment(1, (int)Mdf3HeaderType.Date);
-                    this.Time = mdf4Reader.get_Comment(1, (int)Mdf3HeaderType.Time);
+                    this.Author = mdf4Reader.get_Comment((int)BlockType.Header, (int)Mdf3HeaderType.Author);
+                    this.Organisation = mdf4Reader.get_Comment((int)BlockType.Header, (int)Mdf3HeaderType.Organisation);
+                    this.Project = mdf4Reader.get_Comment((int)BlockType.Header, (int)Mdf3HeaderType.Project);
+                    this.Subject = mdf4Reader.get_Comment((int)BlockType.Header, (int)Mdf3HeaderType.Subject);
+                    this.Date = mdf4Reader.get_Comment((int)BlockType.Header, (int)Mdf3HeaderType.Date);
+                    this.Time = mdf4Reader.get_Comment((int)BlockType.Header, (int)Mdf3HeaderType.Time);
                     break;
                 case FormatType.Mdf4:
-                    this.Header = mdf4Reader.get_Comment(1, (int)HeaderType.MdComment);
-                    this.FileHistory = mdf4Reader.get_Comment(2, (int)FileHistoryType.MdComment);
+                    this.Header = mdf4Reader.get_Comment((int)BlockType.Header, (int)HeaderType.MdComment);
+                    this.FileHistory = mdf4Reader.get_Comment((int)BlockType.FileHistory, (int)FileHistoryType.MdComment);
                     break;
             }
             var count = mdf4Reader.NGroups;

@@ -537,7 +537,7 @@ namespace Zendatia.Til
                 // 1.5 means one and a half days after it. The fields below are rebuilt from
                 // time64, so they round the same way as the double constructor.
                 DateTime epoch = new DateTime(1899, 12, 30);
-                double time64 = (double)(date.Ticks - epoch.Ticks) / (double)TimeSpan.TicksPerDay;
+                double time64 = (double)(date.Ticks - epoch.Ticks) / TimeSpan.TicksPerDay;
                 Time64 = time64;
                 // Zero and out-of-range values count as no timestamp. All fields stay 0, so
                 // IsAvailable is false and no DateTime is built from them.
