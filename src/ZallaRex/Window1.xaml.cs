@@ -15,7 +15,6 @@ using System.Xml;
 using System.IO;
 using SciChart.Drawing.HighQualityRasterizer;
 using SciChart.Core;
-using System.Text;
 using SciChart.Data.Model;
 using SciChart.Charting.Visuals;
 using Microsoft.Win32;
@@ -34,9 +33,7 @@ namespace ZallaRex
         /// </summary>
         public static DataTemplate CreateDataTemplate()
         {
-            StringBuilder sb = new StringBuilder();
-            sb.Append("<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:local=\"clr-namespace:ZallaRex;assembly=ZallaRex\" xmlns:s=\"http://schemas.abtsoftware.co.uk/scichart\" DataType=\"s:SeriesInfo\"><TextBlock Text=\"{Binding Value, StringFormat='{}{0}'}\"/></DataTemplate>");
-            return (DataTemplate)XamlReader.Load(XmlReader.Create(new StringReader(sb.ToString())));
+            return (DataTemplate)XamlReader.Load(XmlReader.Create(new StringReader("<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:local=\"clr-namespace:ZallaRex;assembly=ZallaRex\" xmlns:s=\"http://schemas.abtsoftware.co.uk/scichart\" DataType=\"s:SeriesInfo\"><TextBlock Text=\"{Binding Value, StringFormat='{}{0}'}\"/></DataTemplate>")));
         }
 
         public double sampleRate, scale;
@@ -61,107 +58,106 @@ namespace ZallaRex
         public void Init(MainWindow main, double[] re, double[] im, double sampleRate, string name, string unit)
         {
             var phase = false;
-            // Despite the names, XValues holds magnitudes, YValues2 holds frequencies and YValues1
-            // holds phase in degrees. Only bins 0..N/2 are kept.
-            var XValues = new double[re.Length / 2 + 1];
-            var YValues1 = new double[XValues.Length];
-            var YValues2 = new double[XValues.Length];
+            // Only bins 0..N/2 are kept, with the phase in degrees.
+            var magnitudes = new double[re.Length / 2 + 1];
+            var phases = new double[magnitudes.Length];
+            var frequencies = new double[magnitudes.Length];
             // scale keeps this per-bin frequency step before fStep is reused below as the
             // amplitude factor.
             var fStep = 1 / (re.Length * sampleRate);
             scale = fStep;
-            for (int i = 0; i < XValues.Length; i++)
+            for (int i = 0; i < magnitudes.Length; i++)
             {
-                YValues2[i] = i * fStep;
-                XValues[i] = Math.Sqrt(re[i] * re[i] + im[i] * im[i]);
-                YValues1[i] = Math.Atan2(im[i], re[i]) * 180 / Math.PI;
+                frequencies[i] = i * fStep;
+                magnitudes[i] = Math.Sqrt(re[i] * re[i] + im[i] * im[i]);
+                phases[i] = Math.Atan2(im[i], re[i]) * 180 / Math.PI;
             }
             double mag = 0;
             // This is the single-sided amplitude scaling. DC is divided by N and every other bin
             // is multiplied by 2/N, the top bin included. For N = 1024, a DC bin of 512 becomes
             // 0.5 and any other bin of 512 becomes 1.0.
             fStep = 2.0 / re.Length;
-            XValues[0] /= re.Length;
-            for (int i = 1; i < XValues.Length; i++)
+            magnitudes[0] /= re.Length;
+            for (int i = 1; i < magnitudes.Length; i++)
             {
-                XValues[i] *= fStep;
+                magnitudes[i] *= fStep;
                 // mag starts at 0 and skips the DC bin, so magMax is the largest non-DC amplitude.
                 // If there is only a DC bin, it stays 0.
-                if (XValues[i] > mag) mag = XValues[i];
+                if (magnitudes[i] > mag) mag = magnitudes[i];
             }
             var spec = "|FFT{" + name + "}";
             var specScale = "|";
             // magMax is used by the Shift+D reset and excludes DC. magMax0 is used by the Shift+T
             // reset and includes DC.
             magMax0 = magMax = mag;
-            if (XValues[0] > magMax0) magMax0 = XValues[0];
+            if (magnitudes[0] > magMax0) magMax0 = magnitudes[0];
             this.sampleRate = sampleRate;
             using (sciChartSurface.SuspendUpdates())
             {
-                Thickness YBorders = new Thickness();
+                Thickness borders = new Thickness();
                 // Thickness is a struct, so each axis gets its own copy and the later changes to
-                // YBorders do not alter axes already set up.
-                YBorders.Left = 0; YBorders.Right = 1;
+                // borders do not alter axes already set up.
+                borders.Left = 0; borders.Right = 1;
                 // The axis title records the divisors applied above, N/2 for the spectrum and N
                 // for the 0 Hz bin.
                 var unitName = spec + "(f)" + specScale + "/" + (re.Length / 2) + ", " + spec + "(0 Hz)" + specScale + "/" + re.Length;
                 if (!String.IsNullOrWhiteSpace(unit)) unitName += " [" + unit + "]";
-                var yAxis1 = new NumericAxis()
+                var magnitudeAxis = new NumericAxis()
                 {
                     AutoRange = AutoRange.Always,
                     AxisAlignment = AxisAlignment.Left,
                     DrawMajorBands = false,
                     Id = "YAxis0",
-                    BorderThickness = YBorders,
+                    BorderThickness = borders,
                     BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                     VisibleRange = new DoubleRange(0, mag),
                     AxisTitle = unitName,
                 };
-                sciChartSurface.YAxes.Add(yAxis1);
-                YBorders.Left = 1; YBorders.Right = 0;
-                var yAxis2 = new NumericAxis()
+                sciChartSurface.YAxes.Add(magnitudeAxis);
+                borders.Left = 1; borders.Right = 0;
+                var phaseAxis = new NumericAxis()
                 {
                     AutoRange = AutoRange.Always,
                     AxisAlignment = AxisAlignment.Right,
                     DrawMajorBands = false,
                     Id = "YAxis1",
-                    BorderThickness = YBorders,
+                    BorderThickness = borders,
                     BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                     VisibleRange = new DoubleRange(-180, 180),
                     AxisTitle = "Phase [°]",
                     Visibility = phase ? Visibility.Visible : Visibility.Collapsed,
                 };
-                sciChartSurface.YAxes.Add(yAxis2);
-                // rendSeriesMag actually draws the phase curve on the right axis YAxis1 and starts
-                // hidden. It must stay at RenderableSeries index 0 because the P key and line 160
-                // address it by that index.
-                var rendSeriesMag = new FastLineRenderableSeries()
+                sciChartSurface.YAxes.Add(phaseAxis);
+                // The phase curve is drawn on the right axis YAxis1 and starts hidden. It must stay
+                // at RenderableSeries index 0 because the P key and the data set below address it
+                // by that index.
+                var rendSeriesPhase = new FastLineRenderableSeries()
                 {
                     YAxisId = "YAxis1",
                     Stroke = Color.FromArgb(0xFF, 0xFF, 0x0, 0x0),
                     AntiAliasing = true,
                     IsVisible = phase,
                 };
-                sciChartSurface.RenderableSeries.Add(rendSeriesMag);
-                // rendSeriesPhase actually draws the magnitude curve on YAxis0. It must stay at
-                // index 1 for the M key and line 157.
-                var rendSeriesPhase = new FastLineRenderableSeries()
+                sciChartSurface.RenderableSeries.Add(rendSeriesPhase);
+                // The magnitude curve is drawn on YAxis0. It must stay at index 1 for the M key and
+                // the data set below.
+                var rendSeriesMag = new FastLineRenderableSeries()
                 {
                     YAxisId = "YAxis0",
                     Stroke = Color.FromArgb(0xFF, 0x00, 0x0, 0xFF), 
                     AntiAliasing = true,
                 };
-                sciChartSurface.RenderableSeries.Add(rendSeriesPhase);
-                RolloverModifier.SetTooltipTemplate(rendSeriesPhase, CreateDataTemplate());
-                var dataSeriesPhase = new XyDataSeries<double, double>();
-                dataSeriesPhase.Append(YValues2, XValues);
-                sciChartSurface.RenderableSeries[1].DataSeries = dataSeriesPhase;
-                dataSeriesPhase = new XyDataSeries<double, double>();
-                dataSeriesPhase.Append(YValues2, YValues1);
-                sciChartSurface.RenderableSeries[0].DataSeries = dataSeriesPhase;
+                sciChartSurface.RenderableSeries.Add(rendSeriesMag);
+                RolloverModifier.SetTooltipTemplate(rendSeriesMag, CreateDataTemplate());
+                var dataSeries = new XyDataSeries<double, double>();
+                dataSeries.Append(frequencies, magnitudes);
+                sciChartSurface.RenderableSeries[1].DataSeries = dataSeries;
+                dataSeries = new XyDataSeries<double, double>();
+                dataSeries.Append(frequencies, phases);
+                sciChartSurface.RenderableSeries[0].DataSeries = dataSeries;
                 var xAxis = sciChartSurface.XAxis as NumericAxis;
-                YBorders.Left = YBorders.Right = 0; YBorders.Top = 1;
-                xAxis.BorderThickness = YBorders;
+                borders.Left = borders.Right = 0; borders.Top = 1;
+                xAxis.BorderThickness = borders;
                 xAxis.BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"];
                 // The upper bound 1 / (2 * sampleRate) is the frequency of the last kept bin, for
                 // example 500 Hz in the 0.001 case.
@@ -270,18 +266,18 @@ namespace ZallaRex
                     // D.
                     if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
                     {
-                        var YBorders = new Thickness();
-                        YBorders.Top = 1;
+                        var borders = new Thickness();
+                        borders.Top = 1;
                         if (!sciChartSurface.XAxis.IsLogarithmicAxis)
                         {
                             // The log axis has no Id, matching the default X axis that the series
                             // use.
-                            var xAxis3 = new LogarithmicNumericAxis()
+                            var logXAxis = new LogarithmicNumericAxis()
                             {
                                 AutoRange = AutoRange.Always,
                                 AxisAlignment = AxisAlignment.Bottom,
                                 DrawMajorBands = false,
-                                BorderThickness = YBorders,
+                                BorderThickness = borders,
                                 BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                                 AxisTitle = sciChartSurface.XAxis.AxisTitle,
                                 // Set the labels to scientific powers with 0.x precision - formats 'Power' Axis in the form 10 ^ Log10 where Log10 is Log(value,10)
@@ -290,24 +286,24 @@ namespace ZallaRex
                                 MaxAutoTicks = 4,
                                 VisibleRange = new DoubleRange(1.0 / (2 * sampleRate * 1e4), 1.0 / (2 * sampleRate)),
                             };
-                            sciChartSurface.XAxis = xAxis3;
+                            sciChartSurface.XAxis = logXAxis;
                         }
                         else
                         {
                             // The linear X axis created here adds a scrollbar, which the XAML axis
                             // has none of.
-                            var xAxis2 = new NumericAxis()
+                            var linearXAxis = new NumericAxis()
                             {
                                 AutoRange = AutoRange.Always,
                                 AxisAlignment = AxisAlignment.Bottom,
                                 DrawMajorBands = false,
-                                BorderThickness = YBorders,
+                                BorderThickness = borders,
                                 BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                                 AxisTitle = sciChartSurface.XAxis.AxisTitle,
                                 VisibleRange = new DoubleRange(0, 1.0 / (2 * sampleRate)),
                                 Scrollbar = new SciChartScrollbar() { Height = 16 },
                             };
-                            sciChartSurface.XAxis = xAxis2;
+                            sciChartSurface.XAxis = linearXAxis;
                         }
                     }
                     else
@@ -315,19 +311,19 @@ namespace ZallaRex
                         // Shift+L swaps the magnitude axis. The replacement must keep Id "YAxis0"
                         // or the magnitude series loses its axis. The phase axis at YAxes[1] is
                         // left alone.
-                        var YBorders = new Thickness();
-                        YBorders.Right = 1;
+                        var borders = new Thickness();
+                        borders.Right = 1;
                         if (!sciChartSurface.YAxes[0].IsLogarithmicAxis)
                         {
                             // Log scaling shows four decades below the non-DC peak, since zero
                             // cannot appear on a log axis.
-                            var yAxis0 = new LogarithmicNumericAxis()
+                            var logYAxis = new LogarithmicNumericAxis()
                             {
                                 Id = "YAxis0",
                                 AutoRange = AutoRange.Always,
                                 AxisAlignment = AxisAlignment.Left,
                                 DrawMajorBands = false,
-                                BorderThickness = YBorders,
+                                BorderThickness = borders,
                                 BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                                 AxisTitle = sciChartSurface.YAxes[0].AxisTitle,
                                 ScientificNotation = ScientificNotation.LogarithmicBase,
@@ -335,22 +331,22 @@ namespace ZallaRex
                                 MaxAutoTicks = 4,
                                 VisibleRange = new DoubleRange(magMax/1e4, magMax),
                             };
-                            sciChartSurface.YAxes[0] = yAxis0;
+                            sciChartSurface.YAxes[0] = logYAxis;
                         }
                         else
                         {
-                            var yAxis1 = new NumericAxis()
+                            var linearYAxis = new NumericAxis()
                             {
                                 Id = "YAxis0",
                                 AutoRange = AutoRange.Always,
                                 AxisAlignment = AxisAlignment.Left,
                                 DrawMajorBands = false,
-                                BorderThickness = YBorders,
+                                BorderThickness = borders,
                                 BorderBrush = (Brush)MainWindow.customTheme["GridBorderBrush"],
                                 AxisTitle = sciChartSurface.YAxes[0].AxisTitle,
                                 VisibleRange = new DoubleRange(0, magMax),
                             };
-                            sciChartSurface.YAxes[0] = yAxis1;
+                            sciChartSurface.YAxes[0] = linearYAxis;
                         }
                     }
                     break;
