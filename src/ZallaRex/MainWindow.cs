@@ -1,6 +1,3 @@
-#pragma warning disable CS8981
-#pragma warning disable CS8625
-#pragma warning disable CS8602
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -42,7 +39,6 @@ namespace ZallaRex
         private string loadFileName;
         private IntPtr Handle;
 
-        // --- Template helpers ---
         public static DataTemplate CreateDataTemplate()
         {
             StringBuilder xamlString = new StringBuilder();
@@ -66,7 +62,6 @@ namespace ZallaRex
             return (DataTemplate)XamlReader.Load(XmlReader.Create(new StringReader(xamlString.ToString())));
         }
 
-        // --- Memory API ---
         [DllImport("Kernel32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GlobalMemoryStatusEx([In][Out] ref MEMORYSTATUSEX lpBuffer);
@@ -84,7 +79,6 @@ namespace ZallaRex
             public ulong ullAvailExtendedVirtual;
         }
 
-        // --- Enum Helpers ---
         public enum ChartCursor
         {
             None,
@@ -126,20 +120,15 @@ namespace ZallaRex
             }
         }
 
-        // --- Themes ---
         public static MyCustomTheme customTheme = new MyCustomTheme();
 
-        // --- Commands ---
         public static RoutedCommand CursorRoutedCommand = new RoutedCommand();
 
-        // --- Slot helpers ---
         private Timestamps timestamps = new Timestamps();
 
-        // --- File-Info ---
         public static IniFile iniFile =
             new IniFile(Path.ChangeExtension(new Uri(typeof(MainWindow).Assembly.CodeBase).LocalPath, ".ini"));
 
-        // --- Constructor ---
         public MainWindow()
         {
             // own theme
@@ -201,7 +190,6 @@ namespace ZallaRex
             }
         }
 
-        // --- Others ---
         public void ProbeLine_DragDelta(object sender, SciChart.Charting.Visuals.Events.AnnotationDragDeltaEventArgs args)
         {
             Global.UpdateXValue((double)Global.ProbeLine.X1, false);
@@ -355,14 +343,12 @@ namespace ZallaRex
                             _signal1.Factor *= viewItems[refSignalSlot].Factor;
                             // Combines the raw and view scalings: view(raw(x)) = vF * (rF * x +
                             // rO) + vO, giving factor vF*rF and offset vF*rO + vO.
-                            _signal1.Offset = ((double)viewItems[refSignalSlot].Factor * _signal1.Offset) + viewItems[refSignalSlot].Offset;
+                            _signal1.Offset = (viewItems[refSignalSlot].Factor * _signal1.Offset) + viewItems[refSignalSlot].Offset;
                             _signal1.Range0 = viewItems[refSignalSlot].AxisMin;
                             _signal1.Range100 = viewItems[refSignalSlot].AxisMax;
                         }
                     }
 
-                    _ = _signal1.Factor;
-                    _ = _signal1.Offset;
                     _signal1.Axis = sciChartSurface.XAxis;
                     _signal1.Series = null;
 
@@ -372,7 +358,7 @@ namespace ZallaRex
                     DataContext = Global.Slots;
 
                     // renderableseries
-                    Color[] colorsHKG =
+                    Color[] colors =
                     {
                         Color.FromArgb(0xFF, 0xFF, 0x00, 0x00),
                         Color.FromArgb(0xFF, 0x00, 0x00, 0xFF),
@@ -388,7 +374,6 @@ namespace ZallaRex
                         Color.FromArgb(0xFF, 0xFF, 0x80, 0x00),
                         Color.FromArgb(0xFF, 0x40, 0x40, 0x40)
                     };
-                    Color[] colors = colorsHKG;
                     Thickness thickness = new Thickness();
 
                     for (int i = 0; i < slotX; i++)
@@ -440,8 +425,7 @@ namespace ZallaRex
                         var group = til.Groups[gi];
 
                         var xValue = new double[group.Signals[0].Iterator.ItemCount];
-                        var rawmm = group.Signals[0].Raw;
-                        rawmm.GetValues(ref binaryFileData, ref xValue);
+                        group.Signals[0].Raw.GetValues(ref binaryFileData, ref xValue);
 
                         if (refSignalSlot >= 0)
                         {
@@ -477,8 +461,7 @@ namespace ZallaRex
                             // below shifts them per signal.
                             var signalXValue = (double[])xValue.Clone();
                             var yValue = new double[group.Signals[0].Iterator.ItemCount];
-                            var rawI = group.Signals[gsi].Raw;
-                            rawI.GetValues(ref binaryFileData, ref yValue);
+                            group.Signals[gsi].Raw.GetValues(ref binaryFileData, ref yValue);
 
                             if (viewSlot >= 0)
                             {
@@ -542,7 +525,7 @@ namespace ZallaRex
                             if (viewSlot >= 0)
                             {
                                 _signal1.Factor *= viewItems[viewSlot].Factor;
-                                _signal1.Offset = ((double)viewItems[viewSlot].Factor * _signal1.Offset) + viewItems[viewSlot].Offset;
+                                _signal1.Offset = (viewItems[viewSlot].Factor * _signal1.Offset) + viewItems[viewSlot].Offset;
                                 _signal1.Range0 = viewItems[viewSlot].AxisMin;
                                 _signal1.Range100 = viewItems[viewSlot].AxisMax;
                             }
@@ -632,20 +615,19 @@ namespace ZallaRex
 
                     // Markers
                     var itemBrush = (Brush)customTheme["GridBorderBrush"];
-                    foreach (var marker in til.Groups[0].Time.Sections)
+                    foreach (var section in til.Groups[0].Time.Sections)
                     {
-                        Zendatia.Til.Til.Section m = marker;
                         VerticalLineAnnotation sectionLineAnnotation = new VerticalLineAnnotation
                         {
-                            X1 = Global.Timestamps.xFactor * (til.Groups[0].Signals[0].Raw.Factor * m.SampleOffset + til.Groups[0].Signals[0].Raw.Offset) + Global.Timestamps.xOffset,
+                            X1 = Global.Timestamps.xFactor * (til.Groups[0].Signals[0].Raw.Factor * section.SampleOffset + til.Groups[0].Signals[0].Raw.Offset) + Global.Timestamps.xOffset,
                             Stroke = itemBrush,
                             StrokeThickness = 2,
                             AnnotationCanvas = AnnotationCanvas.BelowChart,
                         };
                         // Sections without a start timestamp get a line but no labels.
-                        if (m.Start.IsAvailable)
+                        if (section.Start.IsAvailable)
                         {
-                            var value = string.Format("{0:D4}-{1:D2}-{2:D2} {3:D2}:{4:D2}:{5:D2}", m.Start.Year, m.Start.Month, m.Start.Day, m.Start.Hour, m.Start.Minute, m.Start.Second);
+                            var value = string.Format("{0:D4}-{1:D2}-{2:D2} {3:D2}:{4:D2}:{5:D2}", section.Start.Year, section.Start.Month, section.Start.Day, section.Start.Hour, section.Start.Minute, section.Start.Second);
                             var annotationLabel = new AnnotationLabel()
                             {
                                 Text = value,
@@ -730,8 +712,8 @@ namespace ZallaRex
 
                             // Start values that any real minimum or maximum replaces; the actual X
                             // extent is set into Signals[0] after all channels are read.
-                            double xMin = (double)1e99;
-                            double xMax = (double)-1e99;
+                            double xMin = 1e99;
+                            double xMax = -1e99;
 
                             // first signal zero
                             var _signal1 = new Global.Signal();
@@ -747,8 +729,6 @@ namespace ZallaRex
                             _signal1.Max = _signal1.Range100;
                             _signal1.ViewIndex = -1;
 
-                            _ = _signal1.Factor;
-                            _ = _signal1.Offset;
                             _signal1.Axis = sciChartSurface.XAxis;
                             _signal1.Series = null;
 
@@ -758,7 +738,7 @@ namespace ZallaRex
                             DataContext = Global.Slots;
 
                             // renderableseries
-                            Color[] colorsHKG =
+                            Color[] colors =
                             {
                             Color.FromArgb(0xFF, 0xFF, 0x00, 0x00),
                             Color.FromArgb(0xFF, 0x00, 0x00, 0xFF),
@@ -774,7 +754,6 @@ namespace ZallaRex
                             Color.FromArgb(0xFF, 0xFF, 0x80, 0x00),
                             Color.FromArgb(0xFF, 0x40, 0x40, 0x40)
                         };
-                            Color[] colors = colorsHKG;
                             Thickness thickness = new Thickness();
 
                             for (iChannel = 0; iChannel < slotX; iChannel++)
@@ -1041,7 +1020,6 @@ namespace ZallaRex
             return isLoaded;
         }
 
-        // --- Handler ---
         private void Menu_OnExportClick(object sender, RoutedEventArgs e)
         {
             var saveFileDialog = new Microsoft.Win32.SaveFileDialog
@@ -1998,7 +1976,7 @@ namespace ZallaRex
                 RolloverModifier.IsEnabled = true;
                 Global.ProbeLine.IsHidden = false;
                 Global.ProbeLine.XAxisId = Global.XAxis.Id;
-                Global.ProbeLine.YAxisId = $"YAxis0";
+                Global.ProbeLine.YAxisId = "YAxis0";
 
                 var visibleRange = (DoubleRange)Global.XAxis.VisibleRange;
                 // A cursor outside the visible range is moved to the middle, then snapped to the
@@ -2748,8 +2726,7 @@ namespace ZallaRex
                 else
                 {
                     // prev signal
-                    bool a = listBox.Items.MoveCurrentToPrevious();
-                    if (!a)
+                    if (!listBox.Items.MoveCurrentToPrevious())
                     {
                         listBox.Items.MoveCurrentToLast();
                     }
@@ -2769,8 +2746,7 @@ namespace ZallaRex
                 else
                 {
                     // next signal
-                    bool a = listBox.Items.MoveCurrentToNext();
-                    if (!a)
+                    if (!listBox.Items.MoveCurrentToNext())
                     {
                         listBox.Items.MoveCurrentToFirst();
                     }
@@ -3081,7 +3057,7 @@ namespace ZallaRex
                     {
                         // Sets the reference cursor to the current position; the cursor is redrawn
                         // once without and once with the difference view so both lines update.
-                        Global.X0 = (double)Global.XCursor;
+                        Global.X0 = Global.XCursor;
                         Global.IsDifferenceCursor = false;
                         Global.UpdateXValue(Global.XCursor, false);
 
@@ -3158,6 +3134,3 @@ namespace ZallaRex
         }
     }
 }
-#pragma warning restore CS8981
-#pragma warning restore CS8625
-#pragma warning restore CS8602
