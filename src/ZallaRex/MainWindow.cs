@@ -309,20 +309,20 @@ namespace ZallaRex
 
                     // Global.Signals[0] always describes the shared X axis; the plotted series for
                     // signal i is RenderableSeries[i - 1] and YAxis{i-1}.
-                    Global.Signal _signal1 = new Global.Signal();
-                    _signal1.SignalGroup = 0;
-                    _signal1.SampleRate = til.Groups[0].SampleRate;
-                    _signal1.Name = til.Groups[0].Signals[0].Name;
-                    _signal1.Unit = til.Groups[0].Signals[0].Unit;
-                    _signal1.Factor = til.Groups[0].Signals[0].Raw.Factor;
-                    _signal1.Offset = til.Groups[0].Signals[0].Raw.Offset;
-                    _signal1.Range0 = til.Groups[0].Signals[0].Raw.Offset;
+                    Global.Signal globalSignal = new Global.Signal();
+                    globalSignal.SignalGroup = 0;
+                    globalSignal.SampleRate = til.Groups[0].SampleRate;
+                    globalSignal.Name = til.Groups[0].Signals[0].Name;
+                    globalSignal.Unit = til.Groups[0].Signals[0].Unit;
+                    globalSignal.Factor = til.Groups[0].Signals[0].Raw.Factor;
+                    globalSignal.Offset = til.Groups[0].Signals[0].Raw.Offset;
+                    globalSignal.Range0 = til.Groups[0].Signals[0].Raw.Offset;
                     // Range100 is the time of the last sample: Offset + Factor * (ItemCount - 1).
                     // Example: factor 0.001, offset 0, 5001 samples give 0..5.
-                    _signal1.Range100 = (til.Groups[0].Signals[0].Raw.Factor * (til.Groups[0].Signals[0].Iterator.ItemCount - 1)) + _signal1.Range0;
-                    _signal1.Min = _signal1.Range0;
-                    _signal1.Max = _signal1.Range100;
-                    _signal1.ViewIndex = -1;
+                    globalSignal.Range100 = (til.Groups[0].Signals[0].Raw.Factor * (til.Groups[0].Signals[0].Iterator.ItemCount - 1)) + globalSignal.Range0;
+                    globalSignal.Min = globalSignal.Range0;
+                    globalSignal.Max = globalSignal.Range100;
+                    globalSignal.ViewIndex = -1;
 
                     if (viewItems != null)
                     {
@@ -337,22 +337,22 @@ namespace ZallaRex
                             refSignalSlot = -1;
                         if (refSignalSlot >= 0)
                         {
-                            _signal1.ViewIndex = refSignalSlot;
-                            _signal1.Name = viewItems[refSignalSlot].Name;
-                            _signal1.Unit = viewItems[refSignalSlot].Unit;
-                            _signal1.Factor *= viewItems[refSignalSlot].Factor;
+                            globalSignal.ViewIndex = refSignalSlot;
+                            globalSignal.Name = viewItems[refSignalSlot].Name;
+                            globalSignal.Unit = viewItems[refSignalSlot].Unit;
+                            globalSignal.Factor *= viewItems[refSignalSlot].Factor;
                             // Combines the raw and view scalings: view(raw(x)) = vF * (rF * x +
                             // rO) + vO, giving factor vF*rF and offset vF*rO + vO.
-                            _signal1.Offset = (viewItems[refSignalSlot].Factor * _signal1.Offset) + viewItems[refSignalSlot].Offset;
-                            _signal1.Range0 = viewItems[refSignalSlot].AxisMin;
-                            _signal1.Range100 = viewItems[refSignalSlot].AxisMax;
+                            globalSignal.Offset = (viewItems[refSignalSlot].Factor * globalSignal.Offset) + viewItems[refSignalSlot].Offset;
+                            globalSignal.Range0 = viewItems[refSignalSlot].AxisMin;
+                            globalSignal.Range100 = viewItems[refSignalSlot].AxisMax;
                         }
                     }
 
-                    _signal1.Axis = sciChartSurface.XAxis;
-                    _signal1.Series = null;
+                    globalSignal.Axis = sciChartSurface.XAxis;
+                    globalSignal.Series = null;
 
-                    Global.Signals.Add(_signal1);
+                    Global.Signals.Add(globalSignal);
                     Global.SlotItemsValid = false;
                     Global.Slots.Add(new Global.SlotItem());
                     DataContext = Global.Slots;
@@ -389,7 +389,7 @@ namespace ZallaRex
                             thickness.Right = 0;
                         }
 
-                        NumericAxis _axis = new NumericAxis()
+                        NumericAxis axis = new NumericAxis()
                         {
                             AutoRange = AutoRange.Never,
                             AxisAlignment = i == 0 ? AxisAlignment.Left : AxisAlignment.Right,
@@ -399,24 +399,24 @@ namespace ZallaRex
                             BorderBrush = (Brush)customTheme["GridBorderBrush"],
                             Visibility = Visibility.Collapsed,
                         };
-                        sciChartSurface.YAxes.Add(_axis);
+                        sciChartSurface.YAxes.Add(axis);
 
-                        FastLineRenderableSeries _series = new FastLineRenderableSeries()
+                        FastLineRenderableSeries series = new FastLineRenderableSeries()
                         {
                             YAxisId = $"YAxis{i}",
                             Stroke = colors[i % colors.Length],
                             AntiAliasing = true,
                             IsVisible = false,
                         };
-                        sciChartSurface.RenderableSeries.Add(_series);
+                        sciChartSurface.RenderableSeries.Add(series);
 
-                        RolloverModifier.SetTooltipTemplate(_series, CreateDataTemplate());
+                        RolloverModifier.SetTooltipTemplate(series, CreateDataTemplate());
                     }
 
                     int iSignal = 0;
                     var binaryFileData = File.ReadAllBytes(til.Groups[0].Signals[1].Raw.Storage.FileName);
                     // Two-point series holding only the first and last time value.
-                    var xValues = new double[2] {_signal1.Offset , _signal1.Offset + (_signal1.Factor * (til.Groups[0].Signals[0].Iterator.ItemCount - 1))};
+                    var xValues = new double[2] {globalSignal.Offset , globalSignal.Offset + (globalSignal.Factor * (til.Groups[0].Signals[0].Iterator.ItemCount - 1))};
                     var xyDataSeriesValues = new XyDataSeries<double, double>();
                     xyDataSeriesValues.Append(xValues, xValues);
 
@@ -432,17 +432,17 @@ namespace ZallaRex
                             if(viewItems[refSignalSlot].Factor != 1 || viewItems[refSignalSlot].Offset != 0)
                             {
                                 var factor = viewItems[refSignalSlot].Factor;
-                                var offsetFactor = viewItems[refSignalSlot].Offset;
+                                var offset = viewItems[refSignalSlot].Offset;
                                 for (int i = 0; i < xValue.Length; i++)
                                 {
-                                    xValue[i] = (factor * xValue[i]) + offsetFactor;
+                                    xValue[i] = (factor * xValue[i]) + offset;
                                 }
                             }
                         }
 
                         for (var gsi = 1; gsi < group.Signals.Length; gsi++)
                         {
-                            _signal1 = new Global.Signal();
+                            globalSignal = new Global.Signal();
                             if (viewItems == null) viewSlot = -1;
                             else
                             {
@@ -476,10 +476,10 @@ namespace ZallaRex
                                 if (viewItems[viewSlot].Factor != 1 || viewItems[viewSlot].Offset != 0)
                                 {
                                     var factor = viewItems[viewSlot].Factor;
-                                    var offsetFactor = viewItems[viewSlot].Offset;
+                                    var offset = viewItems[viewSlot].Offset;
                                     for (int i = 0; i < yValue.Length; i++)
                                     {
-                                        yValue[i] = (factor * yValue[i]) + offsetFactor;
+                                        yValue[i] = (factor * yValue[i]) + offset;
                                     }
                                 }
                             }
@@ -495,7 +495,7 @@ namespace ZallaRex
 
                             if (viewSlot >= 0)
                             {
-                                var axis1 = (NumericAxis)sciChartSurface.YAxes[iSignal];
+                                var axis = (NumericAxis)sciChartSurface.YAxes[iSignal];
                                 if (viewItems[viewSlot].CurveThickness > 25)
                                 {
                                     if (viewItems[viewSlot].CurveThickness <= 35)
@@ -506,50 +506,50 @@ namespace ZallaRex
                                 // CurveColor is read as 0x00BBGGRR: the low byte is red, the next
                                 // green, the third blue.
                                 sciChartSurface.RenderableSeries[iSignal].Stroke = Color.FromRgb((byte)(viewItems[viewSlot].CurveColor & 0xff), (byte)((viewItems[viewSlot].CurveColor >> 8) & 0xff), (byte)((viewItems[viewSlot].CurveColor >> 16) & 0xff));
-                                axis1.VisibleRange = new DoubleRange(viewItems[viewSlot].AxisMin, viewItems[viewSlot].AxisMax);
+                                axis.VisibleRange = new DoubleRange(viewItems[viewSlot].AxisMin, viewItems[viewSlot].AxisMax);
                             }
 
                             var signalName = viewSlot < 0 ? group.Signals[gsi].Name : viewItems[viewSlot].Name;
                             var signalUnit = viewSlot < 0 ? group.Signals[gsi].Unit : viewItems[viewSlot].Unit;
                             xyDataSeries.SeriesName = signalName + "\n" + signalUnit;
 
-                            _signal1.SignalGroup = gi;
-                            _signal1.SampleRate = group.SampleRate;
-                            _signal1.ViewIndex = viewSlot;
-                            _signal1.Name = signalName;
-                            _signal1.Unit = signalUnit;
-                            _signal1.Factor = group.Signals[gsi].Raw.Factor;
-                            _signal1.Offset = group.Signals[gsi].Raw.Offset;
-                            _signal1.Range0 = group.Signals[gsi].ViewDefaults.Min;
-                            _signal1.Range100 = group.Signals[gsi].ViewDefaults.Max;
+                            globalSignal.SignalGroup = gi;
+                            globalSignal.SampleRate = group.SampleRate;
+                            globalSignal.ViewIndex = viewSlot;
+                            globalSignal.Name = signalName;
+                            globalSignal.Unit = signalUnit;
+                            globalSignal.Factor = group.Signals[gsi].Raw.Factor;
+                            globalSignal.Offset = group.Signals[gsi].Raw.Offset;
+                            globalSignal.Range0 = group.Signals[gsi].ViewDefaults.Min;
+                            globalSignal.Range100 = group.Signals[gsi].ViewDefaults.Max;
                             if (viewSlot >= 0)
                             {
-                                _signal1.Factor *= viewItems[viewSlot].Factor;
-                                _signal1.Offset = (viewItems[viewSlot].Factor * _signal1.Offset) + viewItems[viewSlot].Offset;
-                                _signal1.Range0 = viewItems[viewSlot].AxisMin;
-                                _signal1.Range100 = viewItems[viewSlot].AxisMax;
+                                globalSignal.Factor *= viewItems[viewSlot].Factor;
+                                globalSignal.Offset = (viewItems[viewSlot].Factor * globalSignal.Offset) + viewItems[viewSlot].Offset;
+                                globalSignal.Range0 = viewItems[viewSlot].AxisMin;
+                                globalSignal.Range100 = viewItems[viewSlot].AxisMax;
                             }
 
                             if (group.Signals[0].Iterator.ItemCount > 0)
                             {
                                 // Scans all samples for the signal's full min/max; with no samples
                                 // both are 0.
-                                _signal1.Min = _signal1.Max = yValue[0];
+                                globalSignal.Min = globalSignal.Max = yValue[0];
 
                                 for (var i = yValue.Length; --i > 0;)
                                 {
                                     var v = yValue[i];
-                                    if (v < _signal1.Min) _signal1.Min = v;
-                                    if (v > _signal1.Max) _signal1.Max = v;
+                                    if (v < globalSignal.Min) globalSignal.Min = v;
+                                    if (v > globalSignal.Max) globalSignal.Max = v;
                                 }
                             }
                             else
                             {
-                                _signal1.Min = _signal1.Max = 0;
+                                globalSignal.Min = globalSignal.Max = 0;
                             }
-                            _signal1.Axis = sciChartSurface.XAxis;
-                            _signal1.Series = sciChartSurface.RenderableSeries[iSignal];
-                            Global.Signals.Add(_signal1);
+                            globalSignal.Axis = sciChartSurface.XAxis;
+                            globalSignal.Series = sciChartSurface.RenderableSeries[iSignal];
+                            Global.Signals.Add(globalSignal);
                             Global.SlotItemsValid = false;
                             Global.Slots.Add(new Global.SlotItem());
                             if (viewSlot >= 0)
@@ -592,26 +592,26 @@ namespace ZallaRex
 
                     // The same reference-signal view scaling used for the X values is applied to
                     // section start positions so markers line up with the shifted time axis.
-                    double vD1 = refSignalSlot < 0 ? 1.0 : viewItems[refSignalSlot].Factor;
-                    double vD2 = refSignalSlot < 0 ? 0.0 : viewItems[refSignalSlot].Offset;
-                    var vS = til.Groups[0].Signals[0].Raw.Factor;
-                    var vO = til.Groups[0].Signals[0].Raw.Offset;
+                    double xViewFactor = refSignalSlot < 0 ? 1.0 : viewItems[refSignalSlot].Factor;
+                    double xViewOffset = refSignalSlot < 0 ? 0.0 : viewItems[refSignalSlot].Offset;
+                    var xFactor = til.Groups[0].Signals[0].Raw.Factor;
+                    var xOffset = til.Groups[0].Signals[0].Raw.Offset;
 
-                    if (vD1 != 1.0 || vD2 != 0.0)
+                    if (xViewFactor != 1.0 || xViewOffset != 0.0)
                     {
-                        vS *= vD1;
-                        vO = (vD1 * vO) + vD2;
+                        xFactor *= xViewFactor;
+                        xOffset = (xViewFactor * xOffset) + xViewOffset;
                     }
 
                     for (int i0 = 0; i0 < timestamps.Items.Length; i0++)
                     {
                         timestamps.Items[i0].Start = til.Groups[0].Time.Sections[i0].Start;
-                        timestamps.Items[i0].X = (vS * til.Groups[0].Time.Sections[i0].SampleOffset) + vO;
+                        timestamps.Items[i0].X = (xFactor * til.Groups[0].Time.Sections[i0].SampleOffset) + xOffset;
                     }
 
                     Global.Timestamps = timestamps;
-                    Global.Timestamps.xFactor = vD1;
-                    Global.Timestamps.xOffset = vD2;
+                    Global.Timestamps.xFactor = xViewFactor;
+                    Global.Timestamps.xOffset = xViewOffset;
 
                     // Markers
                     var itemBrush = (Brush)customTheme["GridBorderBrush"];
@@ -716,23 +716,23 @@ namespace ZallaRex
                             double xMax = -1e99;
 
                             // first signal zero
-                            var _signal1 = new Global.Signal();
-                            _signal1.SignalGroup = 0;
-                            _signal1.SampleRate = mdf.Groups[0].SampleRate;
-                            _signal1.Name = mdf.Groups[0].TimeSignalName;
-                            _signal1.Unit = mdf.Groups[0].TimeSignalUnit;
-                            _signal1.Factor = mdf.Groups[0].SampleRate;
-                            _signal1.Offset = 0;
-                            _signal1.Range0 = xMin;
-                            _signal1.Range100 = xMax;
-                            _signal1.Min = _signal1.Range0;
-                            _signal1.Max = _signal1.Range100;
-                            _signal1.ViewIndex = -1;
+                            var globalSignal = new Global.Signal();
+                            globalSignal.SignalGroup = 0;
+                            globalSignal.SampleRate = mdf.Groups[0].SampleRate;
+                            globalSignal.Name = mdf.Groups[0].TimeSignalName;
+                            globalSignal.Unit = mdf.Groups[0].TimeSignalUnit;
+                            globalSignal.Factor = mdf.Groups[0].SampleRate;
+                            globalSignal.Offset = 0;
+                            globalSignal.Range0 = xMin;
+                            globalSignal.Range100 = xMax;
+                            globalSignal.Min = globalSignal.Range0;
+                            globalSignal.Max = globalSignal.Range100;
+                            globalSignal.ViewIndex = -1;
 
-                            _signal1.Axis = sciChartSurface.XAxis;
-                            _signal1.Series = null;
+                            globalSignal.Axis = sciChartSurface.XAxis;
+                            globalSignal.Series = null;
 
-                            Global.Signals.Add(_signal1);
+                            Global.Signals.Add(globalSignal);
                             Global.SlotItemsValid = false;
                             Global.Slots.Add(new Global.SlotItem());
                             DataContext = Global.Slots;
@@ -769,7 +769,7 @@ namespace ZallaRex
                                     thickness.Right = 0;
                                 }
 
-                                NumericAxis _axis = new NumericAxis()
+                                NumericAxis axis = new NumericAxis()
                                 {
                                     AutoRange = AutoRange.Never,
                                     AxisAlignment = iChannel == 0 ? AxisAlignment.Left : AxisAlignment.Right,
@@ -779,18 +779,18 @@ namespace ZallaRex
                                     BorderBrush = (Brush)customTheme["GridBorderBrush"],
                                     Visibility = Visibility.Collapsed,
                                 };
-                                sciChartSurface.YAxes.Add(_axis);
+                                sciChartSurface.YAxes.Add(axis);
 
-                                FastLineRenderableSeries _series = new FastLineRenderableSeries()
+                                FastLineRenderableSeries series = new FastLineRenderableSeries()
                                 {
                                     YAxisId = $"YAxis{iChannel}",
                                     Stroke = colors[iChannel % colors.Length],
                                     AntiAliasing = true,
                                     IsVisible = false,
                                 };
-                                sciChartSurface.RenderableSeries.Add(_series);
+                                sciChartSurface.RenderableSeries.Add(series);
 
-                                RolloverModifier.SetTooltipTemplate(_series, CreateDataTemplate());
+                                RolloverModifier.SetTooltipTemplate(series, CreateDataTemplate());
                             }
 
                             // channels parsing, assign and create RenderableSeries
@@ -804,7 +804,7 @@ namespace ZallaRex
 
                                 for (int iSignal = 0; iSignal < signalChannels; iSignal++)
                                 {
-                                    _signal1 = new Global.Signal();
+                                    globalSignal = new Global.Signal();
 
                                     var signal = group.Signals[iSignal];
                                     // A channel that fails to load aborts loading with isLoaded
@@ -832,26 +832,26 @@ namespace ZallaRex
                                     sciChartSurface.YAxes[iChannel].VisibleRange = new DoubleRange(minY, maxY);
                                     xyDataSeries.SeriesName = signalName + "\n" + signalUnit;
 
-                                    _signal1.SignalGroup = iGroup;
-                                    _signal1.SampleRate = group.SampleRate;
-                                    _signal1.ViewIndex = -1;
-                                    _signal1.Name = signalName;
-                                    _signal1.Unit = signalUnit;
-                                    _signal1.Enum = signal.Enum;
-                                    _signal1.ToolTip = signalComment;
-                                    _signal1.Comment = signal.Name;
-                                    _signal1.AdditionalComment = signal.Comment;
+                                    globalSignal.SignalGroup = iGroup;
+                                    globalSignal.SampleRate = group.SampleRate;
+                                    globalSignal.ViewIndex = -1;
+                                    globalSignal.Name = signalName;
+                                    globalSignal.Unit = signalUnit;
+                                    globalSignal.Enum = signal.Enum;
+                                    globalSignal.ToolTip = signalComment;
+                                    globalSignal.Comment = signal.Name;
+                                    globalSignal.AdditionalComment = signal.Comment;
                                     // A zero factor is treated as no scaling: factor 1 and offset
                                     // 0.
-                                    _signal1.Factor = signal.Factor != 0 ? signal.Factor : 1;
-                                    _signal1.Offset = signal.Factor != 0 ? signal.Offset : 0;
-                                    _signal1.Range0 = minY;
-                                    _signal1.Range100 = maxY;
-                                    _signal1.Min = minY;
-                                    _signal1.Max = maxY;
-                                    _signal1.Axis = sciChartSurface.XAxis;
-                                    _signal1.Series = sciChartSurface.RenderableSeries[iChannel];
-                                    Global.Signals.Add(_signal1);
+                                    globalSignal.Factor = signal.Factor != 0 ? signal.Factor : 1;
+                                    globalSignal.Offset = signal.Factor != 0 ? signal.Offset : 0;
+                                    globalSignal.Range0 = minY;
+                                    globalSignal.Range100 = maxY;
+                                    globalSignal.Min = minY;
+                                    globalSignal.Max = maxY;
+                                    globalSignal.Axis = sciChartSurface.XAxis;
+                                    globalSignal.Series = sciChartSurface.RenderableSeries[iChannel];
+                                    Global.Signals.Add(globalSignal);
                                     Global.SlotItemsValid = false;
                                     Global.Slots.Add(new Global.SlotItem());
 
@@ -877,12 +877,12 @@ namespace ZallaRex
                             listBox.SelectedIndex = 0;
                             // Signal is copied out, changed and written back, which is needed if
                             // Global.Signal is a struct.
-                            _signal1 = Global.Signals[0];
-                            _signal1.Min = xMin;
-                            _signal1.Range0 = xMin;
-                            _signal1.Max = xMax;
-                            _signal1.Range100 = xMax;
-                            Global.Signals[0] = _signal1;
+                            globalSignal = Global.Signals[0];
+                            globalSignal.Min = xMin;
+                            globalSignal.Range0 = xMin;
+                            globalSignal.Max = xMax;
+                            globalSignal.Range100 = xMax;
+                            Global.Signals[0] = globalSignal;
                             sciChartSurface.XAxis.AxisTitle = mdf.Groups[0].TimeSignalName + " [" + mdf.Groups[0].TimeSignalUnit + "]";
                             sciChartSurface.XAxis.VisibleRange = new DoubleRange(xMin, xMax);
 
@@ -1334,7 +1334,7 @@ namespace ZallaRex
                     + "\\template.kml";
                 if (!File.Exists(fullName)) return;
             }
-            IniFile fs = new IniFile(fullName);
+            IniFile templateSettings = new IniFile(fullName);
             var kmlTemplate = File.ReadAllBytes(fullName);
             var kml = Encoding.UTF8.GetString(kmlTemplate);
             // Text markers
@@ -1419,10 +1419,10 @@ namespace ZallaRex
             int length = indexRange.Max - indexRange.Min;
 
             // cursor
-            double yMarkerStart = 0;
-            double xMarkerStart = 0;
-            double yMarkerCursor = 0;
-            double xMarkerCursor = 0;
+            double eastStart = 0;
+            double northStart = 0;
+            double eastCursor = 0;
+            double northCursor = 0;
             string sectionNameStart = null;
             string sectionNameEnd = null;
             string sectionDescStart = null;
@@ -1433,7 +1433,7 @@ namespace ZallaRex
                 // signal 0
                 if (!IsDifferenceCursor)
                 {
-                    sectionNameStart = fs.Read("Settings", "Cursor", "*");
+                    sectionNameStart = templateSettings.Read("Settings", "Cursor", "*");
                     var items = listBox.Items[listBox.SelectedIndex].ToString().Split(new[] { '\n' });
                     var text = items.Length == 2 ? items[0] + " = " + items[1] : "Marker";
                     sectionNameStart = sectionNameStart.Replace("*", text);
@@ -1443,37 +1443,36 @@ namespace ZallaRex
                     if (index0 >= 0)
                     {
                         sectionDescStart = Global.Timestamps.GetTimestampString((double)signalN.Series.DataSeries.XValues[index0]);
-                        // Longitude (east) is read into the Y marker and latitude into the X
-                        // marker; MarkerString takes north first.
-                        yMarkerStart = (double)signalE.Series.DataSeries.YValues[index0];
-                        xMarkerStart = (double)signalN.Series.DataSeries.YValues[index0];
+                        // MarkerString takes north first.
+                        eastStart = (double)signalE.Series.DataSeries.YValues[index0];
+                        northStart = (double)signalN.Series.DataSeries.YValues[index0];
                     }
                 }
                 else
                 {
-                    sectionNameStart = fs.Read("Settings", "SectionBegin", "Begin of Section");
-                    sectionNameEnd = fs.Read("Settings", "SectionEnd", "End of Section");
+                    sectionNameStart = templateSettings.Read("Settings", "SectionBegin", "Begin of Section");
+                    sectionNameEnd = templateSettings.Read("Settings", "SectionEnd", "End of Section");
 
                     sectionDescEnd = sectionDescStart = "";
                     var index0 = signalN.Series.DataSeries.XValues.FindIndex(true, Global.X0, SearchMode.Nearest);
                     if (index0 >= 0)
                     {
                         sectionDescStart = Global.Timestamps.GetTimestampString((double)signalN.Series.DataSeries.XValues[index0]);
-                        yMarkerStart = (double)signalE.Series.DataSeries.YValues[index0];
-                        xMarkerStart = (double)signalN.Series.DataSeries.YValues[index0];
+                        eastStart = (double)signalE.Series.DataSeries.YValues[index0];
+                        northStart = (double)signalN.Series.DataSeries.YValues[index0];
                     }
                     var index1 = signalN.Series.DataSeries.XValues.FindIndex(true, Global.XCursor, SearchMode.Nearest);
                     if (index1 >= 0)
                     {
                         sectionDescEnd = Global.Timestamps.GetTimestampString((double)signalN.Series.DataSeries.XValues[index1]);
-                        yMarkerCursor = (double)signalE.Series.DataSeries.YValues[index1];
-                        xMarkerCursor = (double)signalN.Series.DataSeries.YValues[index1];
+                        eastCursor = (double)signalE.Series.DataSeries.YValues[index1];
+                        northCursor = (double)signalN.Series.DataSeries.YValues[index1];
                     }
                 }
             }
 
             // normal e/n export
-            var xRate = fs.ReadDouble("Settings", "Rate", 1);
+            var xRate = templateSettings.ReadDouble("Settings", "Rate", 1);
             // Thins the track to about Rate samples per unit of the signal's sample rate. Example:
             // rate 1 at 10 would floor to 0 and be raised to 1, so nothing is skipped.
             var xInterval = (int)Math.Floor(xRate / signalN.SampleRate);
@@ -1482,8 +1481,8 @@ namespace ZallaRex
             if (length <= 2) return;
             var e = new double[length];
             var n = new double[length];
-            var startValue = fs.Read("Settings", "Begin", "Begin");
-            var endValue = fs.Read("Settings", "End", "End");
+            var startValue = templateSettings.Read("Settings", "Begin", "Begin");
+            var endValue = templateSettings.Read("Settings", "End", "End");
 
             var startName = Global.Timestamps.GetTimestampString((double)signalN.Series.DataSeries.XValues[indexRange.Min]);
             var endName = Global.Timestamps.GetTimestampString((double)signalN.Series.DataSeries.XValues[indexRange.Max]);
@@ -1530,21 +1529,21 @@ namespace ZallaRex
                 if (!IsDifferenceCursor)
                 {
                     // signal 0
-                    if (xMarkerStart != 0 || yMarkerStart != 0)
+                    if (northStart != 0 || eastStart != 0)
                     {
-                        markers += MarkerString(xMarkerStart, yMarkerStart, "#pnt-cur", sectionNameStart, sectionDescStart);
+                        markers += MarkerString(northStart, eastStart, "#pnt-cur", sectionNameStart, sectionDescStart);
                     }
                 }
                 else
                 {
                     // signal 0
-                    if (xMarkerStart != 0 || yMarkerStart != 0)
+                    if (northStart != 0 || eastStart != 0)
                     {
-                        markers += MarkerString(xMarkerStart, yMarkerStart, "#pnt-sec-begin", sectionNameStart, sectionDescStart);
+                        markers += MarkerString(northStart, eastStart, "#pnt-sec-begin", sectionNameStart, sectionDescStart);
                     }
-                    if (xMarkerCursor != 0 || yMarkerCursor != 0)
+                    if (northCursor != 0 || eastCursor != 0)
                     {
-                        markers += MarkerString(xMarkerCursor, yMarkerCursor, "#pnt-sec-end", sectionNameEnd, sectionDescEnd);
+                        markers += MarkerString(northCursor, eastCursor, "#pnt-sec-end", sectionNameEnd, sectionDescEnd);
                     }
                 }
             }
@@ -1962,7 +1961,7 @@ namespace ZallaRex
             int index = listBox.SelectedIndex;
             bool viewAll = index == 0;
             if (index < 0) index = 0;
-            var xIndex = Global.GetSignalIndexBySlot(index);
+            var signalIndex = Global.GetSignalIndexBySlot(index);
 
             if (!isLoaded)
             {
@@ -1986,11 +1985,11 @@ namespace ZallaRex
                     Global.XCursor = (visibleRange.Min + visibleRange.Max) / 2;
 
                     if (viewAll)
-                        xIndex = 0;
+                        signalIndex = 0;
 
-                    if (xIndex == 0) xIndex = 1;
+                    if (signalIndex == 0) signalIndex = 1;
 
-                    Global.Signal signal = Global.Signals[xIndex];
+                    Global.Signal signal = Global.Signals[signalIndex];
                     int indexX = signal.Series.DataSeries.FindIndex(Global.XCursor, SearchMode.Nearest);
                     Global.XCursor = (double)signal.Series.DataSeries.XValues[indexX];
                 }
@@ -2180,55 +2179,55 @@ namespace ZallaRex
         {
             if (Global.dispatcherTimer != null)
             {
-                var r0h = row0.ActualHeight + row2.ActualHeight;
-                var filteh = border.ActualHeight - r0h;
-                var arrh = listBox.ActualHeight;
-                double hItem = 0;
+                var fixedHeight = row0.ActualHeight + row2.ActualHeight;
+                var freeHeight = border.ActualHeight - fixedHeight;
+                var listHeight = listBox.ActualHeight;
+                double itemWidth = 0;
                 int n = 0;
                 int rows = 0;
                 double b = 0;
                 double sp = 4;
-                double cHeigth = 0;
+                double itemHeight = 0;
 
                 if (Global.ListBoxItem != null && Global.SignalBySlot.Count != 0)
                 {
-                    hItem = Global.ListBoxItem.ActualWidth;
-                    cHeigth = Global.ListBoxItem.ActualHeight;
+                    itemWidth = Global.ListBoxItem.ActualWidth;
+                    itemHeight = Global.ListBoxItem.ActualHeight;
                     // Computes how many wrap-panel rows the slot list needs and sizes row 3 to fit
                     // them, shrinking to whole rows when the chart would fall below its minimum
                     // height.
-                    n = (int)Math.Floor(listBox.ActualWidth / hItem);
+                    n = (int)Math.Floor(listBox.ActualWidth / itemWidth);
                     if (n == 0) n = 1;
                     rows = (Global.SignalBySlot.Count + n - 1) / n;
-                    arrh = (cHeigth + b) * rows + sp;
+                    listHeight = (itemHeight + b) * rows + sp;
                 }
 
-                if (Global.SignalBySlot.Count == 0 || filteh < row1.MinHeight)
+                if (Global.SignalBySlot.Count == 0 || freeHeight < row1.MinHeight)
                 {
                     // select all image
-                    arrh = 0;
+                    listHeight = 0;
                 }
-                else if (arrh + row1.MinHeight > filteh)
+                else if (listHeight + row1.MinHeight > freeHeight)
                 {
-                    var ccH = filteh - row1.MinHeight;
+                    var maxListHeight = freeHeight - row1.MinHeight;
                     if (rows != 0)
                     {
                         // The 0.01 guards against a row count falling one short through
                         // floating-point rounding.
-                        int cRows = (int)((ccH - sp) / (cHeigth - b) + 0.01);
-                        if (cRows != 0 && cRows < rows)
-                            arrh = (cHeigth + b) * cRows + sp;
+                        int fittingRows = (int)((maxListHeight - sp) / (itemHeight - b) + 0.01);
+                        if (fittingRows != 0 && fittingRows < rows)
+                            listHeight = (itemHeight + b) * fittingRows + sp;
                         else
-                            arrh = ccH;
+                            listHeight = maxListHeight;
                     }
                     else
                     {
-                        arrh = ccH;
+                        listHeight = maxListHeight;
                     }
                 }
-                if (arrh > 0)
+                if (listHeight > 0)
                 {
-                    row3.Height = new GridLength(arrh, GridUnitType.Pixel);
+                    row3.Height = new GridLength(listHeight, GridUnitType.Pixel);
                 }
             }
         }
@@ -2273,15 +2272,15 @@ namespace ZallaRex
             {
                 foreach (var slot in slots)
                 {
-                    var xNumberY = Global.GetSeriesIndexBySlot(slot);
-                    var xIndex = Global.GetSignalIndexBySlot(slot);
+                    var seriesIndex = Global.GetSeriesIndexBySlot(slot);
+                    var signalIndex = Global.GetSignalIndexBySlot(slot);
 
-                    if (xNumberY >= 0)
-                        if (sciChartSurface.RenderableSeries[xNumberY].IsVisible)
+                    if (seriesIndex >= 0)
+                        if (sciChartSurface.RenderableSeries[seriesIndex].IsVisible)
                         {
-                            sciChartSurface.RenderableSeries[xNumberY].IsVisible = false;
+                            sciChartSurface.RenderableSeries[seriesIndex].IsVisible = false;
                         }
-                    Global.Signals[xIndex].HideSlot(true);
+                    Global.Signals[signalIndex].HideSlot(true);
                 }
             }
 
@@ -2312,8 +2311,8 @@ namespace ZallaRex
             int index = listBox.SelectedIndex;
             bool viewAll = index == 0;
             if (index < 0) index = 0;
-            var xIndex = Global.GetSignalIndexBySlot(index);
-            var xIndexy = xIndex - 1;
+            var signalIndex = Global.GetSignalIndexBySlot(index);
+            var seriesIndex = signalIndex - 1;
 
             int[] views = null;
 
@@ -2343,8 +2342,8 @@ namespace ZallaRex
                 {
                     index = 0;
                     viewAll = true;
-                    xIndex = Global.GetSignalIndexBySlot(0);
-                    xIndexy = -1;
+                    signalIndex = Global.GetSignalIndexBySlot(0);
+                    seriesIndex = -1;
                 }
             }
 
@@ -2354,11 +2353,11 @@ namespace ZallaRex
             {
             case Key.Next:
                 if (viewAll)
-                    xIndex = 0;
+                    signalIndex = 0;
 
-                if (xIndex == 0) xIndex = 1;
+                if (signalIndex == 0) signalIndex = 1;
                 {
-                    Global.Signal signal = Global.Signals[xIndex];
+                    Global.Signal signal = Global.Signals[signalIndex];
                     int indexX = signal.Series.DataSeries.FindIndex(Global.XCursor, SearchMode.Nearest);
 
                     if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
@@ -2387,11 +2386,11 @@ namespace ZallaRex
 
             case Key.Prior:
                 if (viewAll)
-                    xIndex = 0;
+                    signalIndex = 0;
 
-                if (xIndex == 0) xIndex = 1;
+                if (signalIndex == 0) signalIndex = 1;
                 {
-                    Global.Signal signal = Global.Signals[xIndex];
+                    Global.Signal signal = Global.Signals[signalIndex];
                     int indexX = signal.Series.DataSeries.FindIndex(Global.XCursor, SearchMode.Nearest);
 
                     if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
@@ -2425,11 +2424,11 @@ namespace ZallaRex
                 else
                 {
                     if (viewAll)
-                        xIndex = 0;
+                        signalIndex = 0;
 
-                    if (xIndex == 0) xIndex = 1;
+                    if (signalIndex == 0) signalIndex = 1;
                     {
-                        Global.Signal signal = Global.Signals[xIndex];
+                        Global.Signal signal = Global.Signals[signalIndex];
                         IndexRange indexRange = signal.Series.DataSeries.GetIndicesRange(Global.XAxis.VisibleRange, SearchMode.RoundDown, SearchMode.RoundUp);
 
                         if (Global.IsCursorValid)
@@ -2450,11 +2449,11 @@ namespace ZallaRex
                 else
                 {
                     if (viewAll)
-                        xIndex = 0;
+                        signalIndex = 0;
 
-                    if (xIndex == 0) xIndex = 1;
+                    if (signalIndex == 0) signalIndex = 1;
                     {
-                        Global.Signal signal = Global.Signals[xIndex];
+                        Global.Signal signal = Global.Signals[signalIndex];
                         IndexRange indexRange = signal.Series.DataSeries.GetIndicesRange(Global.XAxis.VisibleRange, SearchMode.RoundDown, SearchMode.RoundUp);
 
                         if (Global.IsCursorValid)
@@ -2483,7 +2482,7 @@ namespace ZallaRex
                 {
                     if (views == null)
                     {
-                        Global.SetSeriesVisible(index, !sciChartSurface.RenderableSeries[xIndexy].IsVisible);
+                        Global.SetSeriesVisible(index, !sciChartSurface.RenderableSeries[seriesIndex].IsVisible);
                         Global.UpdateSlots();
                     }
                     else
@@ -2492,8 +2491,8 @@ namespace ZallaRex
                         {
                             foreach (var slot in views)
                             {
-                                var yNumberY = Global.GetSeriesIndexBySlot(slot);
-                                Global.SetSeriesVisible(slot, !sciChartSurface.RenderableSeries[yNumberY].IsVisible);
+                                var slotSeriesIndex = Global.GetSeriesIndexBySlot(slot);
+                                Global.SetSeriesVisible(slot, !sciChartSurface.RenderableSeries[slotSeriesIndex].IsVisible);
                             }
                         }
                         Global.UpdateSlots();
@@ -2509,16 +2508,16 @@ namespace ZallaRex
                     // One stacking item per slot except the time slot; only visible series are
                     // kept and the list is then trimmed to their number.
                     Stacking.items.Resize(Global.Slots.Count - 1);
-                    var itemS = 0;
+                    var visibleCount = 0;
                     for (var i = 0; i < Stacking.items.Count; i++)
                     {
                         var signalNumber = Global.GetSignalIndexBySlot(i + 1);
                         if (Global.Signals[signalNumber].Series.IsVisible)
                         {
-                            Stacking.items[itemS++].SignalNumber = signalNumber;
+                            Stacking.items[visibleCount++].SignalNumber = signalNumber;
                         }
                     }
-                    Stacking.items.Resize(itemS);
+                    Stacking.items.Resize(visibleCount);
 
                     Stacking.Process();
                 }
@@ -2526,18 +2525,18 @@ namespace ZallaRex
                 {
                     Stacking.items.Clear();
                     Stacking.items.Resize(Global.Slots.Count - 1);
-                    var itemS = 0;
+                    var visibleCount = 0;
                     for (var i = 0; i < Stacking.items.Count; i++)
                     {
                         var signalNumber = Global.GetSignalIndexBySlot(i + 1);
                         if (Global.Signals[signalNumber].Series.IsVisible)
                         {
-                            var item = Stacking.items[itemS++];
+                            var item = Stacking.items[visibleCount++];
                             item.SignalNumber = signalNumber;
                             item.SignalType = Stacking.SignalType.VisibleRange;
                         }
                     }
-                    Stacking.items.Resize(itemS);
+                    Stacking.items.Resize(visibleCount);
 
                     Stacking.Process();
                 }
@@ -2572,9 +2571,9 @@ namespace ZallaRex
                     int i = 1;
                     for (; i < Global.Slots.Count; i++)
                     {
-                        int xNumberY = Global.GetSeriesIndexBySlot(i);
-                        if (xNumberY >= 0)
-                            if (!Global.SciChartSurface.RenderableSeries[xNumberY].IsVisible)
+                        int slotSeriesIndex = Global.GetSeriesIndexBySlot(i);
+                        if (slotSeriesIndex >= 0)
+                            if (!Global.SciChartSurface.RenderableSeries[slotSeriesIndex].IsVisible)
                                 break;
                     }
 
@@ -2585,12 +2584,12 @@ namespace ZallaRex
                             int hiddenCount = 0;
                             for (i = 1; i < Global.Slots.Count; i++)
                             {
-                                int yNumberY = Global.GetSeriesIndexBySlot(i);
-                                int xIndex1 = Global.GetSignalIndexBySlot(i);
-                                if (yNumberY < 0 || !sciChartSurface.RenderableSeries[yNumberY].IsVisible)
+                                int slotSeriesIndex = Global.GetSeriesIndexBySlot(i);
+                                int slotSignalIndex = Global.GetSignalIndexBySlot(i);
+                                if (slotSeriesIndex < 0 || !sciChartSurface.RenderableSeries[slotSeriesIndex].IsVisible)
                                 {
                                     hiddenCount++;
-                                    Global.Signals[xIndex1].HideSlot(true);
+                                    Global.Signals[slotSignalIndex].HideSlot(true);
                                 }
                             }
                             for (i = 0; i < hiddenCount; i++)
@@ -2614,7 +2613,7 @@ namespace ZallaRex
                     Global.UpdateXValue(Global.XCursor, false);
                     Global.UpdateSlots();
 
-                    i = Global.GetSlotIndexBySignal(xIndex);
+                    i = Global.GetSlotIndexBySignal(signalIndex);
                     if (i < 0) i = 0;
                     Global.ListBox.SelectedIndex = -1;
                     Global.ListBox.SelectedIndex = i;
@@ -2658,7 +2657,7 @@ namespace ZallaRex
                     Global.UpdateXValue(Global.XCursor, false);
                     Global.UpdateSlots();
 
-                    int slotIndex = Global.GetSlotIndexBySignal(xIndex);
+                    int slotIndex = Global.GetSlotIndexBySignal(signalIndex);
                     if (slotIndex < 0) slotIndex = 0;
                     Global.ListBox.SelectedIndex = -1;
                     Global.ListBox.SelectedIndex = slotIndex;
@@ -2680,27 +2679,27 @@ namespace ZallaRex
                 {
                     if (viewAll)
                     {
-                        int xCountA = 0;
+                        int visibleAxes = 0;
                         for (var i = 0; i < sciChartSurface.YAxes.Count; i++)
                         {
                             if (sciChartSurface.YAxes[i].Visibility == Visibility.Visible)
                             {
-                                xCountA = 1;
+                                visibleAxes = 1;
                                 break;
                             }
                         }
-                        Global.SetAxisVisible(0, xCountA == 0);
+                        Global.SetAxisVisible(0, visibleAxes == 0);
                     }
                     else
                     {
                         if (views == null)
-                            Global.SetAxisVisible(index, !(sciChartSurface.YAxes[xIndexy].Visibility == Visibility.Visible));
+                            Global.SetAxisVisible(index, !(sciChartSurface.YAxes[seriesIndex].Visibility == Visibility.Visible));
                         else
                         {
                             foreach (var slot in views)
                             {
-                                var xNumberY = Global.GetSeriesIndexBySlot(slot);
-                                Global.SetAxisVisible(slot, !(sciChartSurface.YAxes[xNumberY].Visibility == Visibility.Visible));
+                                var slotSeriesIndex = Global.GetSeriesIndexBySlot(slot);
+                                Global.SetAxisVisible(slot, !(sciChartSurface.YAxes[slotSeriesIndex].Visibility == Visibility.Visible));
                             }
                         }
                     }
@@ -2790,21 +2789,21 @@ namespace ZallaRex
                     {
                         int columns = (int)Math.Floor(listBox.ActualWidth / Global.ListBoxItem.ActualWidth);
                         if (columns == 0) columns = 1;
-                        int xindex = listBox.SelectedIndex;
-                        if (xindex >= 0)
+                        int position = listBox.SelectedIndex;
+                        if (position >= 0)
                         {
                             for (int i = columns; --i >= 0;)
                             {
-                                if (--xindex < 0)
+                                if (--position < 0)
                                 {
                                     // Stepping up from the first row wraps to the same column in
                                     // the last row.
-                                    xindex = Global.Slots.Count - Global.Slots.Count % columns - 1;
-                                    if (xindex - i + columns < Global.Slots.Count)
-                                        xindex += columns;
+                                    position = Global.Slots.Count - Global.Slots.Count % columns - 1;
+                                    if (position - i + columns < Global.Slots.Count)
+                                        position += columns;
                                 }
                             }
-                            listBox.Items.MoveCurrentToPosition(xindex);
+                            listBox.Items.MoveCurrentToPosition(position);
                         }
                     }
                 }
@@ -2847,13 +2846,13 @@ namespace ZallaRex
                     {
                         int columns = (int)Math.Floor(listBox.ActualWidth / Global.ListBoxItem.ActualWidth);
                         if (columns == 0) columns = 1;
-                        int xindex = listBox.SelectedIndex;
-                        if (xindex >= 0)
+                        int position = listBox.SelectedIndex;
+                        if (position >= 0)
                         {
-                            int ex = xindex + columns;
-                            if (ex >= Global.Slots.Count)
-                                ex = xindex % columns;
-                            listBox.Items.MoveCurrentToPosition(ex);
+                            int below = position + columns;
+                            if (below >= Global.Slots.Count)
+                                below = position % columns;
+                            listBox.Items.MoveCurrentToPosition(below);
                         }
                     }
                 }
@@ -2959,19 +2958,19 @@ namespace ZallaRex
                         // reset levels
                         for (int i = 1; i < Global.Slots.Count; i++)
                         {
-                            xIndexy = Global.GetSeriesIndexBySlot(i);
-                            xIndex = Global.GetSignalIndexBySlot(i);
-                            sciChartSurface.YAxes[xIndexy].VisibleRange = new DoubleRange(Global.Signals[xIndex].Range0, Global.Signals[xIndex].Range100);
+                            seriesIndex = Global.GetSeriesIndexBySlot(i);
+                            signalIndex = Global.GetSignalIndexBySlot(i);
+                            sciChartSurface.YAxes[seriesIndex].VisibleRange = new DoubleRange(Global.Signals[signalIndex].Range0, Global.Signals[signalIndex].Range100);
                         }
                     }
                 }
                 else if (views == null)
                 {
                     // reset levels
-                    sciChartSurface.YAxes[xIndexy].AnimateVisibleRangeTo(
+                    sciChartSurface.YAxes[seriesIndex].AnimateVisibleRangeTo(
                         new DoubleRange(
-                            Global.Signals[xIndex].Range0,
-                            Global.Signals[xIndex].Range100),
+                            Global.Signals[signalIndex].Range0,
+                            Global.Signals[signalIndex].Range100),
                             new TimeSpan(0, 0, 0, 0, 300));
                 }
                 else
@@ -2979,12 +2978,12 @@ namespace ZallaRex
                     // reset levels
                     foreach (var slot in views)
                     {
-                        var xIndex1 = Global.GetSignalIndexBySlot(slot);
-                        var xNumberY = Global.GetSeriesIndexBySlot(slot);
-                        sciChartSurface.YAxes[xNumberY].AnimateVisibleRangeTo(
+                        var slotSignalIndex = Global.GetSignalIndexBySlot(slot);
+                        var slotSeriesIndex = Global.GetSeriesIndexBySlot(slot);
+                        sciChartSurface.YAxes[slotSeriesIndex].AnimateVisibleRangeTo(
                             new DoubleRange(
-                                Global.Signals[xIndex1].Range0,
-                                Global.Signals[xIndex1].Range100),
+                                Global.Signals[slotSignalIndex].Range0,
+                                Global.Signals[slotSignalIndex].Range100),
                                 new TimeSpan(0, 0, 0, 0, 300)
                             );
                     }
@@ -3004,18 +3003,18 @@ namespace ZallaRex
                         // reset levels
                         for (int i = 1; i < Global.Slots.Count; i++)
                         {
-                            xIndexy = Global.GetSeriesIndexBySlot(i);
-                            xIndex = Global.GetSignalIndexBySlot(i);
-                            sciChartSurface.YAxes[xIndexy].VisibleRange = new DoubleRange(Global.Signals[xIndex].Min, Global.Signals[xIndex].Max);
+                            seriesIndex = Global.GetSeriesIndexBySlot(i);
+                            signalIndex = Global.GetSignalIndexBySlot(i);
+                            sciChartSurface.YAxes[seriesIndex].VisibleRange = new DoubleRange(Global.Signals[signalIndex].Min, Global.Signals[signalIndex].Max);
                         }
                     }
                 }
                 else if (views == null)
                 {
-                    sciChartSurface.YAxes[xIndexy].AnimateVisibleRangeTo(
+                    sciChartSurface.YAxes[seriesIndex].AnimateVisibleRangeTo(
                         new DoubleRange(
-                            Global.Signals[xIndex].Min,
-                            Global.Signals[xIndex].Max),
+                            Global.Signals[signalIndex].Min,
+                            Global.Signals[signalIndex].Max),
                             new TimeSpan(0, 0, 0, 0, 300)
                         );
                 }
@@ -3023,12 +3022,12 @@ namespace ZallaRex
                 {
                     foreach (var slot in views)
                     {
-                        var xIndex1 = Global.GetSignalIndexBySlot(slot);
-                        var xNumberY = Global.GetSeriesIndexBySlot(slot);
-                        sciChartSurface.YAxes[xNumberY].AnimateVisibleRangeTo(
+                        var slotSignalIndex = Global.GetSignalIndexBySlot(slot);
+                        var slotSeriesIndex = Global.GetSeriesIndexBySlot(slot);
+                        sciChartSurface.YAxes[slotSeriesIndex].AnimateVisibleRangeTo(
                             new DoubleRange(
-                                Global.Signals[xIndex1].Min,
-                                Global.Signals[xIndex1].Max),
+                                Global.Signals[slotSignalIndex].Min,
+                                Global.Signals[slotSignalIndex].Max),
                                 new TimeSpan(0, 0, 0, 0, 300)
                             );
                     }
