@@ -285,9 +285,7 @@ namespace ZallaRex
 		{
 			// The number is formatted with the current culture, so the decimal separator follows
 			// the thread culture.
-			string s = String.Format("{0:f" + precision.ToString() + "}", val);
-			char sep = System.Threading.Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberDecimalSeparator.ToCharArray()[0];
-			return s;
+			return String.Format("{0:f" + precision.ToString() + "}", val);
 		}
 
 		public static bool SlotItemsValid = false;

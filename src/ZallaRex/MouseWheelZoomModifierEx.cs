@@ -10,21 +10,21 @@ namespace ZallaRex
         /// The held modifier decides the wheel action; any other modifier keeps the previous action
         /// and direction.
         /// </summary>
-        protected override void OverrideKeyboardAction(MouseModifier btn)
+        protected override void OverrideKeyboardAction(MouseModifier modifier)
         {
-            if(btn == MouseModifier.None)  //マウスホイールのみ
+            if(modifier == MouseModifier.None)  //マウスホイールのみ
             {
             	// A plain wheel pans along X rather than zooming.
             	SetCurrentValue(ActionTypeProperty, ActionType.Pan);
                 SetCurrentValue(XyDirectionProperty, XyDirection.XDirection);
             }
-            else if( btn == MouseModifier.Ctrl) //ctrl+ウィール
+            else if( modifier == MouseModifier.Ctrl) //ctrl+ウィール
             {
                 SetCurrentValue(ActionTypeProperty, ActionType.Zoom);
                 // Ctrl zooms both axes, while Shift zooms X only.
                 SetCurrentValue(XyDirectionProperty, XyDirection.XYDirection);
             }
-            else if( btn == MouseModifier.Shift) //shift+ウィール
+            else if( modifier == MouseModifier.Shift) //shift+ウィール
             {
                 SetCurrentValue(ActionTypeProperty, ActionType.Zoom);
                 SetCurrentValue(XyDirectionProperty, XyDirection.XDirection);

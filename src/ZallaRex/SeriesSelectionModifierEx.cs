@@ -14,7 +14,7 @@ namespace ZallaRex
                 var ss = newSeries.ToList();
                 // Only a single selected series updates the list box; empty, multiple or null
                 // selections leave it unchanged.
-                if(ss.Count() == 1)
+                if(ss.Count == 1)
                 {
                     var series = ss[0];
                     if(series != null)
