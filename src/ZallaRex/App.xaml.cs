@@ -26,9 +26,9 @@ namespace ZallaRex
         public static bool IsMdf4ReaderInstalled(){
             string path = null;
             try{
-                using (RegistryKey classesRoot = Registry.ClassesRoot.OpenSubKey(@"CLSID\{A5D406EA-0508-415E-B5E2-E868370D3721}\InprocServer32"))
+                using (RegistryKey serverKey = Registry.ClassesRoot.OpenSubKey(@"CLSID\{A5D406EA-0508-415E-B5E2-E868370D3721}\InprocServer32"))
                 {
-                    path = (String)classesRoot.GetValue(null);
+                    path = (String)serverKey.GetValue(null);
                 }
             }
             catch{
